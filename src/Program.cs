@@ -200,7 +200,7 @@ namespace AlnoTec
         {
             // The folder name carries the loader version, so files for different versions never
             // share a folder.
-            var folder = Path.Combine(DataPath, "BrowserSupport", "1.0.3800.47-x64");
+            var folder = Path.Combine(DataPath, "BrowserSupport", "1.0.3719.77-x64");
             Directory.CreateDirectory(folder);
             foreach (var name in new[] { "WebView2Loader.dll", "LICENSE.txt", "NOTICE.txt" })
             {

@@ -62,7 +62,7 @@ internal sealed class UpdateCycle
                 return UpdateOutcome.Current;
 
             // already attempted: publish it, check nothing more
-            return attempted(release) ? UpdateOutcome.Attempted : UpdateOutcome.Started;
+            return attempted(release) ? UpdateOutcome.AlreadyAttempted : UpdateOutcome.Available;
         }
 
         // An install request with nothing discovered yet has no release to fetch and reports
