@@ -29,6 +29,11 @@ namespace AlnoTec
             }
         }
 
+        /// <summary>
+        /// The site browser's user data folder (its cookies and saved logins) under the data path.
+        /// </summary>
+        internal static string AppData { get { return Path.Combine(InstallProfile.Current, "Browser"); } }
+
         public AppSettings() { Servers = new List<NewsServer>(); IndexerBookmarks = new List<IndexerBookmark>(); NewsUsername = NewsPassword = GeekStartUrl = ""; DownloadFolder = WindowsDownloadsFolder(); }
         /// <summary>
         /// The clone gets its own lists, so adding or removing entries does not touch the original.

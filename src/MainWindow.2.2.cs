@@ -235,6 +235,42 @@ namespace AlnoTec {
         siteStatus.Text = Edition.IsPro ? "The embedded browser is unavailable. Check the Microsoft WebView2 runtime." : "The Websites tab could not open NZBGeek.";
       }
     }
+    /// <summary>
+    /// The one place the site browser is joined: its request guards, popups, downloads and inline
+    /// NZBs, the toolbar buttons, and the page state kept from each navigation.
+    /// </summary>
+    void ConfigureWebsiteView(WebView2 web, Button back, Button reload, Button home) {
+      CoreWebView2 core = web.CoreWebView2;
+      int lifetime = siteLifetime;
+      BrowserRuntime.Configure(core);
+      // Attached before the guards, so an address entered in AlnoTec is granted before it is checked.
+      core.NavigationStarting += delegate(object sender, CoreWebView2NavigationStartingEventArgs e) {
+        if (e.Uri != "about:blank" && !SameOriginBlob(e.Uri, core.Source) && !indexer.Start(e.Uri, e.NavigationId)) e.Cancel = true;
+      };
+      core.ContentLoading += delegate(object sender, CoreWebView2ContentLoadingEventArgs e) { indexer.Commit(e.NavigationId); };
+      GuardIndexerRequests(core, indexer, lifetime);
+      core.NewWindowRequested += delegate(object sender, CoreWebView2NewWindowRequestedEventArgs e) { OpenIndexerPopup(e, core, indexer, lifetime); };
+      core.DownloadStarting += delegate(object sender, CoreWebView2DownloadStartingEventArgs e) { IndexerDownload(e, lifetime, indexer, core.Source); };
+      WatchInlineNzb(core, indexer, lifetime);
+      core.SourceChanged += delegate { ShowAddress(core.Source); };
+      core.HistoryChanged += delegate { back.IsEnabled = core.CanGoBack; };
+      core.NavigationCompleted += delegate(object sender, CoreWebView2NavigationCompletedEventArgs e) {
+        indexer.ResumeDocument(e.NavigationId);
+        // A failed or cancelled navigation, such as a link that became a download, leaves the page
+        // that is still shown.
+        if (!e.IsSuccess || lifetime != siteLifetime || exiting) return;
+        websiteLoaded = true;
+        RememberVisiblePage(core.Source);
+        geekAccountFlow = IsGeekAccountPage(core.Source, core.DocumentTitle);
+        siteStatus.Text = IdleSiteStatus(core.Source);
+      };
+      back.Click += delegate { if (core.CanGoBack) core.GoBack(); };
+      reload.Click += delegate { core.Reload(); };
+      home.Click += delegate { requestedSiteUrl = null; NavigateRequestedPage(); };
+      reload.IsEnabled = home.IsEnabled = true;
+      siteReady = true;
+      NavigateRequestedPage();
+    }
     static string AttachmentName(string suggested, string disposition) {
       if (!String.IsNullOrWhiteSpace(disposition)) try {
           ContentDisposition parsed = new ContentDisposition(disposition);
@@ -305,7 +341,7 @@ namespace AlnoTec {
         // cannot clash.
         folder = Path.Combine(Path.GetTempPath(), "AlnoTec-web-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
-        BrowserTransfer transfer = new BrowserTransfer { Operation = operation, Folder = folder, Path = Path.Combine(folder, "release.nzb") };
+        BrowserTransfer transfer = new BrowserTransfer { View = siteView, Operation = operation, Folder = folder, Path = Path.Combine(folder, "release.nzb") };
         // A name such as "x.nzb" gives the title "x"; other names leave the title to
         // ManifestTitle.
         transfer.Title = fallback.EndsWith(".nzb", StringComparison.OrdinalIgnoreCase) ? fallback.Substring(0, fallback.Length - 4) : null;
@@ -314,7 +350,7 @@ namespace AlnoTec {
         transfer.Progress = delegate(object sender, object args) { Ui.Post(delegate { int percent = operation.TotalBytesToReceive > 0 ? (int)Math.Min(100, Math.Floor((double)operation.BytesReceived / operation.TotalBytesToReceive.Value * 100)) : 0; siteStatus.Text = "NZBGeek  ·  " + (percent > 0 ? percent + "%" : "receiving"); }); };
         transfer.Changed = delegate(object sender, object args) {
           // The temp folder is removed in every case, including a skipped or failed import.
-          if (operation.State == CoreWebView2DownloadState.Completed) Ui.Post(async delegate { bool current = ReferenceEquals(siteView, transfer.View); transfer.Dispose(); siteTransfers.Remove(transfer); try { if (!current || lifetime != siteLifetime || generation != queueGeneration || exiting) return; await ImportManifest(transfer.Path, "Geek • NZBGeek", transfer.Title); siteStatus.Text = "NZB added to Downloads · " + operation.Uri; } finally { await CleanWebTemp(folder); } });
+          if (operation.State == CoreWebView2DownloadState.Completed) Ui.Post(async delegate { bool current = ReferenceEquals(siteView, transfer.View); transfer.Dispose(); siteTransfers.Remove(transfer); try { if (!current || lifetime != siteLifetime || generation != queueGeneration || exiting) return; await ImportFile(transfer.Path, transfer.Title); siteStatus.Text = "NZB added to Downloads · " + operation.Uri; } finally { await CleanWebTemp(folder); } });
           else if (operation.State == CoreWebView2DownloadState.Interrupted) Ui.Post(async delegate { bool current = ReferenceEquals(siteView, transfer.View); transfer.Dispose(); siteTransfers.Remove(transfer); await CleanWebTemp(folder); if (current) siteStatus.Text = "The NZB transfer was interrupted."; });
         };
         operation.BytesReceivedChanged += transfer.Progress; operation.StateChanged += transfer.Changed;

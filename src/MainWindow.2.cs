@@ -144,39 +144,6 @@ namespace AlnoTec
                 Visibility.Collapsed : Visibility.Visible;
         }
 
-        async Task InstallVlc(bool repair)
-        {
-            // Setting playerBusy first makes UpdateMustWait defer updates and stops
-            // RefreshVlcSettings from re-probing the install while setup runs.
-            playerBusy = true;
-            vlcResult = null;
-            RefreshVlcSettings();
-            // Progress<T> reports on the context it was created on, here the UI thread. The button
-            // may be gone if the user has left Settings, hence the null check.
-            var progress = new Progress<int>(delegate(int v) {
-                vlcProgress = "Installing VLC…" + v + "%";
-                if (settingsVlcButton != null)
-                    ((TextBlock)((StackPanel)settingsVlcButton.Content).Children[0]).Text = vlcProgress;
-            });
-            try { await runVlcSetup(repair, progress, viewToken.Token); vlcResult = "VLC is ready."; vlcError = false; }
-            catch (OperationCanceledException) {
-                try { VlcInstaller.AllowLaunch(); } catch { }
-                return;
-            }
-            catch (Exception e) {
-                vlcResult = e.Message + " You can retry this Installed apps page now; the installer can continue after this window closes.";
-                vlcError = true;
-            }
-            // After exit, or once the window is unloaded, the busy flag is left set and the queue
-            // is not restarted.
-            if (exiting || !IsLoaded) return;
-            playerBusy = false;
-            vlcProgress = "";
-            RefreshVlcSettings();
-            // The queue is restarted after setup, whether it succeeded or failed.
-            StartQueue();
-        }
-
         /// <summary>
         /// async void with empty catches, so a detached setup task's exception is observed and
         /// never left unobserved.
@@ -202,37 +169,12 @@ namespace AlnoTec
             };
             // Checks on the timer are never install requests. They run every 6 hours, so an
             // error's "six hours" retry is simply the next tick.
-            updateTimer.Tick += async delegate { await CheckUpdates(false); };
+            updateTimer.Tick += async delegate { await RunUpdateCycle(false); };
             Closed += delegate { updateTimer.Stop(); };
             updateTimer.Start();
             // Queued on the dispatcher so the first check runs right after Loaded finishes, rather
             // than waiting for the first six-hour tick.
-            Dispatcher.BeginInvoke(new Action(async () => await CheckUpdates(false)));
-        }
-
-        async Task CheckUpdates(bool installRequested)
-        {
-            // The busy state is sampled before the await. The update cycle uses it to hold off
-            // installing while work is running.
-            bool currentlyBusy = UpdateMustWait();
-            var step = await updates.RunAsync(installRequested, currentlyBusy);
-            // The window may have closed during the await. In that case the indicator controls are
-            // not touched.
-            if (!IsLoaded) return;
-            if (step.State == UpdateState.Downloading) {
-                updateBusy = true;
-                updateStatus = "Downloading the allowlisted update…";
-                updateError = false;
-            } else if (step.State == UpdateState.Error) {
-                updateBusy = false;
-                updateStatus = step.Message + "  Automatic retry in six hours.";
-                updateError = true;
-            } else {
-                updateBusy = false;
-                updateError = false;
-            }
-            RefreshUpdateIndicator();
-            UpdateCommandState();
+            Dispatcher.BeginInvoke(new Action(async () => await RunUpdateCycle(false)));
         }
 
         /// <summary>
@@ -312,7 +254,7 @@ namespace AlnoTec
             updateButton.Height = 36;
             updateButton.Padding = new Thickness(10, 0, 10, 0);
             updateButton.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-            updateButton.Click += async (s, e) => await CheckUpdates(true);
+            updateButton.Click += async (s, e) => await RunUpdateCycle(true);
             ToolTipService.SetShowOnDisabled(updateButton, true);
             Ui.Place(headerActions, updateButton, 1);
             Ui.Place(banner, pageUpdateSlot, 2);

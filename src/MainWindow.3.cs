@@ -163,6 +163,7 @@ internal partial class MainWindow : Window
                 // failed save leaves the in-memory settings unchanged.
                 var saved = settings.Copy(); saved.NewsUsername = name; saved.NewsPassword = password;
                 save(saved); settings = saved; editingNewsCredentials = false; status.Visibility = Visibility.Collapsed;
+                StartQueue();
                 // Pro builds, or flows that return to Settings, go straight back when no signup
                 // page is left to resume; otherwise the success heading is shown first.
                 if ((Edition.IsPro || newsAccountView?.ReturnsToSettings == true) && newsAccountView is { CanResumeSignupPage: false })
@@ -180,7 +181,7 @@ internal partial class MainWindow : Window
                     // If a signup page can be resumed the user is sent back to it instead of
                     // advancing the setup step.
                     if (newsAccountView?.ResumeSignupPage() == true) { Navigate(NewsAccountPage); return; }
-                    step++; Navigate("File checking");
+                    step++; Navigate("Connection setup");
                 }
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { }
@@ -273,6 +274,43 @@ internal partial class MainWindow : Window
         // wrapper still gets the reachability message with its error code.
         if (ex.GetBaseException() is SocketException net) return "Could not reach the server. Check your connection and try again. (" + net.SocketErrorCode + ")";
         return ex.Message;
+    }
+
+    private static void ShowStatus(TextBlock status, string text, string color)
+    {
+        status.Text = text;
+        status.Foreground = Ui.B(color);
+        status.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>
+    /// The page body whose news login check holds the download queue; null while none does.
+    /// </summary>
+    private StackPanel jobFreezeHost;
+
+    /// <summary>
+    /// A news form on another page that still holds the queue. Leaving a page ends its hold, so
+    /// a check on the page shown finds none.
+    /// </summary>
+    private StackPanel newsFormBusyHost => jobFreezeHost != body ? jobFreezeHost : null;
+
+    /// <summary>
+    /// Called as a news login check starts and again as it ends. In between, the running download
+    /// yields with its checkpoint and no job starts, so the check gets a free connection to the
+    /// news server; leaving the page ends the hold too, since that check never reports back.
+    /// </summary>
+    private void ApplyJobFreeze()
+    {
+        if (jobFreezeHost == body) { ReleaseJobFreeze(); return; }
+        jobFreezeHost = body;
+        viewToken.Token.Register(ReleaseJobFreeze);
+        PauseActiveJob("Paused while the news server login is checked.");
+    }
+
+    private void ReleaseJobFreeze()
+    {
+        jobFreezeHost = null;
+        Dispatcher.BeginInvoke(new Action(StartQueue));
     }
 
     private AppSettings CopySettings() => settings.Copy();

@@ -63,33 +63,6 @@ namespace AlnoTec
             UpdateService.LaunchInstaller(release, path, false);
         }
 
-        private async void UpdateButton_Click(object sender, RoutedEventArgs e)
-        {
-            UpdateChecking();
-            try
-            {
-                // The source is captured before the background hop, so the task observes the token
-                // that existed when the check began.
-                CancellationTokenSource operation = maintenanceCancellation;
-                (UpdateRelease release, string path) = await Task.Run(delegate
-                {
-                    return AppMaintenance.CheckAndStage(installedPortable, operation.Token);
-                });
-                if (release == null)
-                    UpdateCurrent();
-                else
-                    UpdateRequest(release, path);
-            }
-            catch (Exception ex)
-            {
-                // Cancellation raised by exit cleanup ends the update check without showing a
-                // failure.
-                if (AppMaintenance.AbortRequested(ex))
-                    return;
-                UpdateFailed(ex.GetBaseException().Message);
-            }
-        }
-
         private void WindowSizeChanged(object sender, SizeChangedEventArgs e)
         {
             if (e.WidthChanged)
@@ -276,8 +249,9 @@ namespace AlnoTec
             internal Border Marker;
         }
 
-        sealed class BrowserTransfer
+        sealed class BrowserTransfer : IDisposable
         {
+            internal Microsoft.Web.WebView2.Wpf.WebView2 View;
             internal CoreWebView2DownloadOperation Operation;
             internal string Folder;
             internal string Path;
@@ -295,6 +269,30 @@ namespace AlnoTec
             {
                 Operation.BytesReceivedChanged -= Progress;
                 Operation.StateChanged -= Changed;
+            }
+
+            /// <summary>
+            /// Ends the transfer once its download has finished either way; it is then no longer
+            /// cancelled when the site closes.
+            /// </summary>
+            public void Dispose()
+            {
+                if (Ended)
+                    return;
+                Ended = true;
+                Detach();
+            }
+        }
+
+        static class PasswordSource
+        {
+            /// <summary>
+            /// The password the form submits: what the box holds, or the saved password while the
+            /// box is empty.
+            /// </summary>
+            internal static string SubmittedValue(PasswordBox box, string saved)
+            {
+                return box.Password.Length > 0 ? box.Password : saved ?? "";
             }
         }
 

@@ -89,7 +89,7 @@ internal partial class MainWindow : Window
             // Navigates back only if the browser still shows the NZB itself, so a page the user
             // has since opened is left alone.
             if (core.CanGoBack && core.Source == release.Url) core.GoBack();
-            await ImportWebNzb(transfer.Path, title);
+            await ImportFile(transfer.Path, title);
         }
         catch (InvalidDataException ex) { if (lifetime == siteLifetime && !exiting) siteStatus.Text = ex.Message; }
         catch (Exception ex) { if (lifetime == siteLifetime && !exiting) siteStatus.Text = "The website’s NZB could not be imported. " + ex.GetBaseException().GetType().Name + " 0x" + ex.GetBaseException().HResult.ToString("X8"); }
@@ -151,9 +151,5 @@ internal partial class MainWindow : Window
             // cleared.
             FinishExitIfReady();
         }
-    }
-    private static async void ObserveDetachedVlcSetup(Task task)
-    {
-        try { await task.ConfigureAwait(false); } catch (Exception) { }
     }
 }

@@ -32,89 +32,6 @@ internal partial class MainWindow : Window
  {
   return new BrowseGuideLayout();
  }
- async Task ImportWebNzb(string filePath,string title)
- {
-  Job job;
-  try
-  {
-   job=queue.AddLocalFile(filePath,title,settings.DownloadFolder);
-  }
-  catch(Exception error)
-  {
-   Alert(error.GetBaseException().Message+" Check the Browse NZBs page storage folder.");
-   return;
-  }
-  WpfDebug.Log("Imported browser download "+job.Id);
-  if(!SaveStatus(job))
-   Alert("The download was added for this session, but queue.json could not be saved. Check folder permissions and free space.");
-  StartQueue();
-  await Task.CompletedTask;
- }
- async Task ChooseLocalNzbs()
- {
-  string[] files=LocalNzbPicker.Choose(this);
-  if(files.Length==0)
-   return;
-  List<string> duplicates=await ImportLocalNzbs(files);
-  Navigate("Downloads");
-  // The staggered refreshes give the layout several more chances to settle after the page switch,
-  // both before and after the window is brought forward.
-  Ui.InvalidateLayoutChain(body);
-  DelayedRefresh(TimeSpan.FromMilliseconds(40));
-  DelayedRefresh(TimeSpan.FromMilliseconds(120));
-  DelayedRefresh(TimeSpan.FromMilliseconds(260));
-  DelayedRefresh(TimeSpan.FromMilliseconds(520));
-  BecomeForegroundWindow();
-  DelayedRefresh(TimeSpan.FromMilliseconds(180));
-  DelayedRefresh(TimeSpan.FromMilliseconds(650));
-  StartQueue();
-  if(duplicates.Count>0)
-   Alert((duplicates.Count==1?"1 NZB was skipped because it is already in the queue":duplicates.Count+" NZB files were skipped because they are already in the queue")+":\n\n"+string.Join("\n",duplicates.Take(8).ToArray())+(duplicates.Count>8?"\n…":""));
- }
- async Task<List<string>> ImportLocalNzbs(string[] files)
- {
-  List<string> duplicates=new List<string>();
-  foreach(string file in files)
-  {
-   Job job;
-   bool duplicate=false;
-   try
-   {
-    int existing=queue.Jobs.Count;
-    job=queue.AddLocalFile(file,Path.GetFileNameWithoutExtension(file),settings.DownloadFolder);
-    // AddLocalFile returns the existing job for a duplicate instead of adding one, so an unchanged
-    // job count is the only signal that this file was already queued.
-    duplicate=queue.Jobs.Count==existing;
-    if(duplicate)
-     duplicates.Add(job.Title);
-   }
-   catch(Exception error)
-   {
-    Alert(error.GetBaseException().Message);
-    continue;
-   }
-   WpfDebug.Log("Imported NZB file "+job.Id+(duplicate?" (already queued)":""));
-   if(!SaveStatus(job))
-    Alert("The NZB was added for this session, but queue.json could not be saved. Check folder permissions and free space.");
-  }
-  await Task.CompletedTask;
-  return duplicates;
- }
- async Task ImportStream(string title,Stream data)
- {
-  try
-  {
-   Job job=queue.AddNzbContent(title,data,settings.DownloadFolder);
-   WpfDebug.Log("Imported stream NZB "+job.Id);
-   if(!SaveStatus(job))
-    Alert("The download was added for this session, but queue.json could not be saved. Check folder permissions and free space.");
-  }
-  catch(Exception error)
-  {
-   Alert(error.GetBaseException().Message);
-  }
-  await Task.CompletedTask;
- }
 
  const string NewsAccountPage="NewsgroupDirect account";
  const string NewsPlanRecommendation="For year-round use, we recommend Yearly Unlimited. It’s listed as Unlimited Yearly on the plans page and offers uncapped speeds for less than 12 monthly payments.";
@@ -135,18 +52,18 @@ internal partial class MainWindow : Window
 
  bool queueStorageFailed;
 
- readonly IndexerNavigation indexer;
- readonly List<Window> indexerPopups;
- readonly Dictionary<CoreWebView2,bool> secureIndexerViews;
+ readonly IndexerNavigation indexer=new IndexerNavigation();
+ readonly List<Window> indexerPopups=new List<Window>();
+ readonly Dictionary<CoreWebView2,bool> secureIndexerViews=new Dictionary<CoreWebView2,bool>();
 
  TextBox websiteAddress;
  Button bookmarksButton;
  bool addressDirty;
  Border indexerWelcome;
- readonly CancellationTokenSource maintenanceCancellation;
- Func<bool> isVlcInstalled;
- Func<bool> canRepairVlc;
- Func<bool,IProgress<int>,CancellationToken,Task> runVlcSetup;
+ readonly CancellationTokenSource maintenanceCancellation=new CancellationTokenSource();
+ Func<bool> isVlcInstalled=VlcInstaller.IsInstalled;
+ Func<bool> canRepairVlc=VlcInstaller.CanRepair;
+ Func<bool,IProgress<int>,CancellationToken,Task> runVlcSetup=VlcInstaller.InstallAsync;
  Button settingsVlcButton;
  TextBlock settingsVlcDescription;
  TextBlock settingsVlcStatus;
@@ -165,20 +82,21 @@ internal partial class MainWindow : Window
 
  AppSettings settings;
  readonly JobStore queue;
- readonly Grid shell;
- readonly DockPanel sidebar;
- readonly DockPanel pane;
- readonly ContentControl content;
- readonly TextBlock pageTitle;
+ // The rail on the left and the page pane beside it.
+ readonly Grid shell=Ui.Columns(220,-1);
+ readonly DockPanel sidebar=new DockPanel();
+ readonly DockPanel pane=new DockPanel();
+ readonly ContentControl content=new ContentControl();
+ readonly TextBlock pageTitle=new TextBlock{FontFamily=Ui.Sans,FontSize=22,FontWeight=FontWeights.SemiBold,Foreground=Ui.B("#232A25"),VerticalAlignment=VerticalAlignment.Center};
  readonly Border pageBanner;
- readonly Grid headerActions;
- readonly ContentControl pageUpdateSlot;
+ readonly Grid headerActions=Ui.Columns(0,0);
+ readonly ContentControl pageUpdateSlot=new ContentControl{VerticalAlignment=VerticalAlignment.Center};
  TextBlock browserRailStatus;
- readonly Button updateButton;
+ readonly Button updateButton=Ui.Button("Install update","light");
  readonly TextBlock updateLabel;
- readonly TextBlock updateNotice;
- readonly TextBlock serverStatus;
- readonly TextBlock railSpeed;
+ readonly TextBlock updateNotice=Ui.Label("",12,"#546259");
+ readonly TextBlock serverStatus=Ui.Label("",12,"#C6CEC2");
+ readonly TextBlock railSpeed=Ui.Label("",12,"#C6CEC2");
  TextBlock failedCount;
  StackPanel body;
 
@@ -195,7 +113,7 @@ internal partial class MainWindow : Window
  int setupConnectionTests;
  ProServerPanel serverPanel;
  ProServerPanel checkoutServerDraft;
- readonly string queueDragFormat;
+ readonly string queueDragFormat="AlnoTec.QueueRow";
  Job queueDragSource;
  Border queueDropMarker;
  DispatcherTimer queueScrollTimer;
@@ -203,7 +121,7 @@ internal partial class MainWindow : Window
  double queueScrollStep;
 
  WebBrowser siteView;DockPanel siteLayout;Grid siteToolbar;ContentControl siteUpdateSlot;CheckBox pageDefault;TextBlock siteStatus;
- readonly List<BrowserTransfer> siteTransfers;
+ readonly List<BrowserTransfer> siteTransfers=new List<BrowserTransfer>();
  bool geekAccountFlow;
  bool siteReady,websiteLoaded;
  string visibleBookmarkPage;
@@ -339,7 +257,7 @@ internal partial class MainWindow : Window
     }
     if(!string.IsNullOrWhiteSpace(job.Output))
     {
-     Button open=Ui.Button("Open","light","folder");open.Click+=delegate{OpenResult(job);};actions.Children.Add(open);
+     Button openResult=Ui.Button("Open","light","folder");openResult.Click+=delegate{OpenResult(job);};actions.Children.Add(openResult);
     }
     Button remove=Ui.Button("Remove","light");
     remove.ToolTip="Remove this entry from the queue. Downloaded files stay in their folder.";
@@ -507,78 +425,6 @@ internal partial class MainWindow : Window
  {
   try{queue.Save(job);return true;}
   catch(Exception){queueStorageFailed=true;return false;}
- }
- /// <summary>
- /// Runs at most one job at a time: returns while a transfer exists or the queue is paused. After a
- /// job ends it calls itself again for the next runnable job, unless imports are in progress or no
- /// news server is configured.
- /// </summary>
- async void StartQueue()
- {
-  if(transfer!=null || queue.IsPaused)return;
-  if(activeJob!=null)
-  {
-   Navigate("Downloads");
-   return;
-  }
-  DownloadCheckpoint checkpoint;
-  Job job=queue.NextRunnable(settings.IsNewsConfigured,out checkpoint);
-  if(job==null)return;
-  activeJob=job;
-  removingJob=null;
-  yieldingJob=null;
-  activeCheckpoint=checkpoint;
-  job.State=HasLocalFiles(job)?"Locking…":"Downloading";
-  job.Note="";
-  if(SaveStatus(job))
-   Navigate("Downloads");
-  else
-  {
-   Alert("This download could not start because its status could not be saved. Changes will be kept for this session.");
-   // Rolls the job back to Queued and tries the next one. The retry can pick this same job again,
-   // and if saving keeps failing the alert repeats for each attempt.
-   activeJob=null;job.State="Queued";job.Note="";StartQueue();return;
-  }
-  // Captures the screen id so that after the awaited download the Downloads page is redrawn only
-  // if the user has not navigated away. Otherwise a plain Refresh is used.
-  int id=screenId;
-  try
-  {
-   using(DownloadLock.Acquire(settings.DownloadFolder))
-   {
-    if(!HasLocalFiles(job))
-    {
-     bool attached=false;
-     // Before downloading, another queued job whose checkpoint is compatible can be adopted into
-     // this job, so articles already saved are reused. Jobs that were scanned but not adopted are
-     // saved as they are passed over.
-     foreach(Job queued in queue.Jobs.Where(j=>j!=job&&j.State=="Queued").ToArray())
-     {
-      DownloadCheckpoint candidate=queue.Checkpoint(queued);
-      if(CanAttachCheckpoint(checkpoint,candidate)&&queue.Adopt(queued,job,checkpoint))
-      {
-       attached=true;break;
-      }
-      // A failed save here only sets the storage-failed flag and logs the error. It does not abort
-      // the download.
-      try{queue.Save(queued);}
-      catch(Exception error){queueStorageFailed=true;WpfDebug.Log(error);}
-     }
-     if(attached&&SaveStatus(job)&&page=="Downloads")Navigate("Downloads");
-    }
-    transfer=new CancellationTokenSource();
-    await TryDownload(job,transfer.Token);
-   }
-  }
-  catch(Exception error){MarkFailed(job,error);}
-  finally{transfer=null;activeJob=null;removingJob=null;yieldingJob=null;activeCheckpoint=null;railSpeed.Text="";}
-  if(exiting)return;
-  if(id==screenId&&page=="Downloads")Navigate("Downloads");else Refresh();
-  // While NZB imports are still being added, the queue is not restarted from here. The importing
-  // code calls StartQueue itself when it finishes.
-  if(imports>0)return;
-  DownloadCheckpoint nextCheckpoint;
-  if(settings.IsNewsConfigured&&queue.NextRunnable(false,out nextCheckpoint)!=null)StartQueue();
  }
  void CreateIndexerWelcome(Grid host)
  {

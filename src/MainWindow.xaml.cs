@@ -22,15 +22,15 @@ internal partial class MainWindow : Window {
     /// that moves to the next job that is not finished.
     /// </summary>
     async void StartQueue() {
-        if (exiting || activeJob != null || queueStorageFailed) return;
+        if (exiting || activeJob != null || queueStorageFailed || jobFreezeHost != null) return;
         if (updates.Waiting && !updateBusy && !UpdateMustWait()) {
-            await CheckUpdates(false);
+            await RunUpdateCycle(false);
             // Checking for updates awaits, so the guards are tested again afterwards. Another
             // start or an exit may have happened meanwhile.
             if (exiting || activeJob != null || queueStorageFailed) return;
         }
         if (queue.IsPaused) return;
-        var job = queue.Jobs.FirstOrDefault(current => !Terminal(current.State));
+        var job = queue.Jobs.FirstOrDefault(RunnableInlineJob);
         if (job == null) return;
         // Jobs that already have local files are retried from those files, so no article
         // checkpoint is used.
@@ -61,20 +61,24 @@ internal partial class MainWindow : Window {
         DownloadResult result;
         try {
             var report = new Progress<DownloadProgress>(update => {
+                // A job already pausing or being removed keeps its own state and note.
+                if (job.State != "Running") return;
                 job.Percent = update.Percent;
                 job.BytesPerSecond = update.BytesPerSecond;
-                job.ByteProgress = update.Progress;
-                job.ETA = FormatTime(update.ETA);
-                if (update.Checked >= 0) job.Articles = update.Checked + "/" + update.Total;
+                job.Note = update.Stage;
+                job.ActiveConnections = update.ActiveConnections;
+                job.ConnectionLimit = update.ConnectionLimit;
+                if (progressBar != null) progressBar.Value = job.Percent;
+                if (progressText != null) progressText.Text = RunningText(job);
+                ShowRailRate();
             });
+            var manifest = queue.Manifest(job);
             if (HasLocalFiles(job)) {
-                result = await Task.Run(() => Downloads.Retry(job, destination), token);
+                result = await Task.Run(() => ExtractionRetry.Run(job.Output, null, token, job.RetryDigest), token);
             } else if (Edition.IsPro) {
-                result = await Task.Run(() => job.Source.Kind == "newznab"
-                    ? DownloadService.StartNzb(job.Source.Value, job.Title, destination, servers, username, password, job.RetryDigest, report, token)
-                    : DownloadService.Start(job.Title, destination, servers, username, password, job.RetryDigest, report, token), token);
+                result = await Task.Run(() => DownloadEngine.RunServers(manifest, job.Title, destination, servers, ((IProgress<DownloadProgress>)report).Report, token, checkpoint), token);
             } else {
-                result = await Task.Run(() => DownloadService.Express(job.Source.Value, destination, report, token), token);
+                result = await Task.Run(() => DownloadEngine.RunQueued(manifest, job.Title, destination, Providers.NewsHost, Providers.NewsPort, username, password, DownloadEngine.DefaultConnections, ((IProgress<DownloadProgress>)report).Report, token, checkpoint), token);
             }
             job.Output = result.OutputDirectory;
             job.RevealFile = result.RevealFile;
@@ -153,6 +157,8 @@ internal partial class MainWindow : Window {
     /// served.
     /// </summary>
     void GuardIndexerRequests(CoreWebView2 core, IndexerNavigation scope, int lifetime) {
+        ConfigureIndexerPasswords(core, lifetime);
+        core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
         core.NavigationStarting += (s, e) => {
             if (e.Uri != "about:blank" && e.Uri != "about:srcdoc" && !SameOriginBlob(e.Uri, core.Source) && !scope.MayNavigate(e.Uri))
                 e.Cancel = true;
@@ -267,17 +273,6 @@ internal partial class MainWindow : Window {
                 return;
             }
             if (lifetime == siteLifetime && !exiting) StartWebDownload(e, lifetime, document);
-        }
-    }
-    /// <summary>
-    /// This awaits the stream only to dispose it, and drops any fault so it is never left
-    /// unobserved.
-    /// </summary>
-    static async void ReleaseStream(Task<Stream> pending) {
-        try {
-            using (var stream = await pending.ConfigureAwait(false)) {
-            }
-        } catch (Exception) {
         }
     }
 }
