@@ -245,7 +245,7 @@ namespace AlnoTec {
       BrowserRuntime.Configure(core);
       // Attached before the guards, so an address entered in AlnoTec is granted before it is checked.
       core.NavigationStarting += delegate(object sender, CoreWebView2NavigationStartingEventArgs e) {
-        if (e.Uri != "about:blank" && !SameOriginBlob(e.Uri, core.Source) && !indexer.Start(e.Uri, e.NavigationId)) e.Cancel = true;
+        if (e.Uri != "about:blank" && !SameOriginBlob(e.Uri, core.Source) && (!GeekNavigation.CanBrowse(e.Uri) || !indexer.Start(e.Uri, e.NavigationId))) e.Cancel = true;
       };
       core.ContentLoading += delegate(object sender, CoreWebView2ContentLoadingEventArgs e) { indexer.Commit(e.NavigationId); };
       GuardIndexerRequests(core, indexer, lifetime);
@@ -350,7 +350,7 @@ namespace AlnoTec {
         transfer.Progress = delegate(object sender, object args) { Ui.Post(delegate { int percent = operation.TotalBytesToReceive > 0 ? (int)Math.Min(100, Math.Floor((double)operation.BytesReceived / operation.TotalBytesToReceive.Value * 100)) : 0; siteStatus.Text = "NZBGeek  ·  " + (percent > 0 ? percent + "%" : "receiving"); }); };
         transfer.Changed = delegate(object sender, object args) {
           // The temp folder is removed in every case, including a skipped or failed import.
-          if (operation.State == CoreWebView2DownloadState.Completed) Ui.Post(async delegate { bool current = ReferenceEquals(siteView, transfer.View); transfer.Dispose(); siteTransfers.Remove(transfer); try { if (!current || lifetime != siteLifetime || generation != queueGeneration || exiting) return; await ImportFile(transfer.Path, transfer.Title); siteStatus.Text = "NZB added to Downloads · " + operation.Uri; } finally { await CleanWebTemp(folder); } });
+          if (operation.State == CoreWebView2DownloadState.Completed) Ui.Post(async delegate { bool current = ReferenceEquals(siteView, transfer.View); transfer.Dispose(); siteTransfers.Remove(transfer); try { if (!current || lifetime != siteLifetime || generation != queueGeneration || exiting) return; await ImportFile(transfer.Path, transfer.Title ?? ManifestTitle(transfer.Path, null)); siteStatus.Text = "NZB added to Downloads · " + operation.Uri; } finally { await CleanWebTemp(folder); } });
           else if (operation.State == CoreWebView2DownloadState.Interrupted) Ui.Post(async delegate { bool current = ReferenceEquals(siteView, transfer.View); transfer.Dispose(); siteTransfers.Remove(transfer); await CleanWebTemp(folder); if (current) siteStatus.Text = "The NZB transfer was interrupted."; });
         };
         operation.BytesReceivedChanged += transfer.Progress; operation.StateChanged += transfer.Changed;

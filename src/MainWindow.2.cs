@@ -78,8 +78,9 @@ namespace AlnoTec
             settingsVlcButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             settingsVlcStatus = Ui.Label("", 13, "#546259", false);
             settingsVlcButton.Click += async delegate {
-                // Repair is chosen only when VLC is installed and a repair is possible. In every
-                // other case the button runs a fresh install.
+                // An installed copy that cannot be repaired is managed in Windows; a repair is chosen
+                // when one is possible, and otherwise the button runs a fresh install.
+                if (settingsVlcInstalled && !settingsVlcRepairable) { CheckVlcButton_Click(settingsVlcButton, null); return; }
                 bool repair = settingsVlcInstalled && settingsVlcRepairable;
                 var task = InstallVlc(repair);
                 CancellationToken token = viewToken.Token;

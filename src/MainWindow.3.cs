@@ -507,10 +507,7 @@ internal partial class MainWindow : Window
             serverPanel!.ReturnToCheckout.Visibility = Visibility.Collapsed;
         }
         DrawRail(); StartQueue();
-    }, async server =>
-    {
-        await Task.Run(() => Providers.TestNews(server.Username, server.Password, viewToken.Token), viewToken.Token);
-    }, viewToken.Token);
+    }, CheckSetupNntpConnection, viewToken.Token);
 
     private static T? QueueAncestor<T>(DependencyObject? item) where T : DependencyObject
     {

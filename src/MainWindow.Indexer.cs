@@ -323,7 +323,7 @@ partial class MainWindow
             // NumberStyles.None rejects signs and spaces, so an unparsable or negative length
             // never marks the response too large.
             pending.TooLarge = headers.Contains("Content-Length") && long.TryParse(headers.GetHeader("Content-Length"), NumberStyles.None, CultureInfo.InvariantCulture, out var size) && size > MaximumManifestBytes;
-            if (!pending.TooLarge && pending.Body == null) pending.Body = ReadResponseBody(e.Response);
+            if (!pending.TooLarge && pending.Body == null) pending.Body = OpenWebNzbAsync(e.Response);
             check();
         };
         core.NavigationCompleted += (_, e) =>
@@ -344,7 +344,7 @@ partial class MainWindow
     /// </summary>
     static async void CloseUnusedBody(System.Threading.Tasks.Task<Stream> pending)
     {
-        try { (await pending).Dispose(); }
+        try { (await pending)?.Dispose(); }
         catch (Exception ex) { System.Diagnostics.Trace.TraceError($"Inline NZB body cleanup failed: {ex}"); }
     }
 
