@@ -81,7 +81,7 @@ namespace AlnoTec
         /// <summary>
         /// Styles: light, primary, nav and active (the highlighted nav item). The content is a
         /// horizontal StackPanel whose first child is the label, so callers can rewrite the text;
-        /// a leading icon is inserted before it, except the arrow, which trails.
+        /// an icon and a detail follow it.
         /// </summary>
         internal static Button Button(string text, string style, string icon = null, TextBlock detail = null)
         {
@@ -95,8 +95,8 @@ namespace AlnoTec
             if (icon != null)
             {
                 var glyph = Icon(icon, 14, fore);
-                if (icon == "arrow") { glyph.Margin = new Thickness(8, 0, 0, 0); row.Children.Add(glyph); }
-                else { glyph.Margin = new Thickness(0, 0, 10, 0); row.Children.Insert(0, glyph); }
+                glyph.Margin = new Thickness(8, 0, 0, 0);
+                row.Children.Add(glyph);
             }
             if (detail != null)
             {
