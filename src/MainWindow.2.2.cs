@@ -233,6 +233,11 @@ namespace AlnoTec {
         if (died != null) RemoveIndexerView(died);
         if (siteView != null) { siteView.Dispose(); siteView = null; }
         siteStatus.Text = Edition.IsPro ? "The embedded browser is unavailable. Check the Microsoft WebView2 runtime." : "The Websites tab could not open NZBGeek.";
+        // The failed page offers the runtime download and a fresh browser in place of the dead one.
+        StackPanel recover = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        Button runtime = Ui.Button("Download the WebView2 runtime", "light", "arrow"), again = Ui.Button("Try again", "primary"); again.Margin = new Thickness(8, 0, 0, 0);
+        runtime.Click += WebView2DownloadClick; again.Click += BrowserNewProfileClick;
+        recover.Children.Add(runtime); recover.Children.Add(again); Ui.Place(host, recover);
       }
     }
     /// <summary>
@@ -266,7 +271,7 @@ namespace AlnoTec {
       };
       back.Click += delegate { if (core.CanGoBack) core.GoBack(); };
       reload.Click += delegate { core.Reload(); };
-      home.Click += delegate { requestedSiteUrl = null; NavigateRequestedPage(); };
+      home.Click += RetryBrowserClick;
       reload.IsEnabled = home.IsEnabled = true;
       siteReady = true;
       NavigateRequestedPage();
@@ -350,7 +355,7 @@ namespace AlnoTec {
         transfer.Progress = delegate(object sender, object args) { Ui.Post(delegate { int percent = operation.TotalBytesToReceive > 0 ? (int)Math.Min(100, Math.Floor((double)operation.BytesReceived / operation.TotalBytesToReceive.Value * 100)) : 0; siteStatus.Text = "NZBGeek  ·  " + (percent > 0 ? percent + "%" : "receiving"); }); };
         transfer.Changed = delegate(object sender, object args) {
           // The temp folder is removed in every case, including a skipped or failed import.
-          if (operation.State == CoreWebView2DownloadState.Completed) Ui.Post(async delegate { bool current = ReferenceEquals(siteView, transfer.View); transfer.Dispose(); siteTransfers.Remove(transfer); try { if (!current || lifetime != siteLifetime || generation != queueGeneration || exiting) return; await ImportFile(transfer.Path, transfer.Title ?? ManifestTitle(transfer.Path, null)); siteStatus.Text = "NZB added to Downloads · " + operation.Uri; } finally { await CleanWebTemp(folder); } });
+          if (operation.State == CoreWebView2DownloadState.Completed) Ui.Post(async delegate { bool current = ReferenceEquals(siteView, transfer.View); transfer.Dispose(); siteTransfers.Remove(transfer); try { if (!current || lifetime != siteLifetime || generation != queueGeneration || exiting) return; await ImportFile(transfer.Path, transfer.Title); siteStatus.Text = "NZB added to Downloads · " + operation.Uri; } finally { await CleanWebTemp(folder); } });
           else if (operation.State == CoreWebView2DownloadState.Interrupted) Ui.Post(async delegate { bool current = ReferenceEquals(siteView, transfer.View); transfer.Dispose(); siteTransfers.Remove(transfer); await CleanWebTemp(folder); if (current) siteStatus.Text = "The NZB transfer was interrupted."; });
         };
         operation.BytesReceivedChanged += transfer.Progress; operation.StateChanged += transfer.Changed;

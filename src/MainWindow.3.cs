@@ -163,7 +163,6 @@ internal partial class MainWindow : Window
                 // failed save leaves the in-memory settings unchanged.
                 var saved = settings.Copy(); saved.NewsUsername = name; saved.NewsPassword = password;
                 save(saved); settings = saved; editingNewsCredentials = false; status.Visibility = Visibility.Collapsed;
-                StartQueue();
                 // Pro builds, or flows that return to Settings, go straight back when no signup
                 // page is left to resume; otherwise the success heading is shown first.
                 if ((Edition.IsPro || newsAccountView?.ReturnsToSettings == true) && newsAccountView is { CanResumeSignupPage: false })

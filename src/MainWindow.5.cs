@@ -300,6 +300,9 @@ namespace AlnoTec
         {
             try
             {
+                // A browser download without a .nzb name takes its title from the manifest here,
+                // so an unreadable file is reported like any other failed import.
+                title = title ?? ManifestTitle(filePath, null);
                 using (var data = File.OpenRead(filePath))
                     await ImportStream(title, data);
             }

@@ -22,16 +22,17 @@ namespace AlnoTec
         private readonly Button leave;
         private readonly TextBlock status = Ui.Label("", 13, "#965018");
         // The address waiting for the browser to be ready; landing marks a visit to the signup
-        // link, and plans is the page that visit ended on, so later pages are the checkout.
+        // link, and plans is the page that visit ended on, so later pages are the checkout;
+        // resumed marks a visit whose signup page was already returned to once.
         private string address, plans;
-        private bool landing, disposed;
+        private bool landing, disposed, resumed;
 
         internal NewsAccountRoute Route { get; private set; }
         internal bool ReturnsToSettings => Route != NewsAccountRoute.SetupSignup;
 
         /// <summary>
-        /// True once the user has left a signup page that is still open here, until the signup
-        /// handoff is finished; the pages that offer a way back bind to it.
+        /// True once the user has left a signup page that is still open here, until the page is
+        /// resumed or the signup handoff is finished; the pages that offer a way back bind to it.
         /// </summary>
         internal bool CanResumeSignupPage
         {
@@ -54,7 +55,7 @@ namespace AlnoTec
             leave.HorizontalAlignment = HorizontalAlignment.Left;
             leave.Click += delegate
             {
-                if (Route != NewsAccountRoute.Member && plans != null) CanResumeSignupPage = true;
+                if (!resumed && Route != NewsAccountRoute.Member && plans != null) CanResumeSignupPage = true;
                 close();
             };
             var bar = new StackPanel { Margin = new Thickness(18, 10, 18, 10) };
@@ -94,6 +95,7 @@ namespace AlnoTec
         internal void Open(string url)
         {
             landing = url == signupUrl;
+            if (landing) resumed = false;
             if (web.CoreWebView2 != null) web.CoreWebView2.Navigate(url);
             else address = url;
         }
@@ -117,8 +119,14 @@ namespace AlnoTec
             CanResumeSignupPage = true;
         }
 
-        // True when the signup page is still here to return to; the caller then shows this view.
-        internal bool ResumeSignupPage() => !disposed && CanResumeSignupPage;
+        // True once per visit of the signup link when its page is still here to return to; the
+        // caller then shows this view.
+        internal bool ResumeSignupPage()
+        {
+            if (disposed || !CanResumeSignupPage) return false;
+            CanResumeSignupPage = false; resumed = true;
+            return true;
+        }
 
         // The server login from the signup is saved, so no page offers the way back any more.
         internal void FinishSignupHandoff() => CanResumeSignupPage = false;
