@@ -215,11 +215,12 @@ namespace AlnoTec {
     /// </summary>
     static string IdleSiteStatus(string url) { return Edition.IsPro ? String.Empty : new Uri(url).Authority; }
     async void OpenSite(Grid host, Button back, Button reload, Button home) {
+      int lifetime = siteLifetime;
       try {
         CoreWebView2Environment environment = await BrowserRuntime.Environment(AppSettings.AppData);
         // Either await can finish after the site was disposed or replaced; then the result is
         // dropped.
-        if (exiting || siteLayout == null) return;
+        if (exiting || siteLayout == null || lifetime != siteLifetime) return;
         WebView2 web = siteView = new WebView2 {
           CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = AppSettings.AppData },
           DefaultBackgroundColor = System.Drawing.Color.White

@@ -354,7 +354,7 @@ partial class MainWindow
         // Content-Length check has run first.
         var buffer = new byte[81920];
         var output = new MemoryStream();
-        var body = await response.GetContentAsync();
+        using var body = await response.GetContentAsync();
         while (true)
         {
             var read = await body.ReadAsync(buffer, 0, buffer.Length);

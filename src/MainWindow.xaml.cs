@@ -172,9 +172,10 @@ internal partial class MainWindow : Window {
                 var allowed = false;
                 try {
                     allowed = await scope.AllowRequest(address);
+                } catch (Exception) {
                 } finally {
-                    // This runs in finally, so if AllowRequest throws, allowed stays false and the
-                    // request still gets an empty 403.
+                    // If AllowRequest throws, the catch ends the failure here, allowed stays false
+                    // and the request still gets an empty 403.
                     if (!allowed || lifetime != siteLifetime || exiting) {
                         e.Response = core.Environment.CreateWebResourceResponse(null, 403, "Blocked", "Content-Length: 0");
                         // The status text changes only for blocked top-level documents in the
@@ -267,7 +268,8 @@ internal partial class MainWindow : Window {
             if (lifetime != siteLifetime || exiting) return;
             // A blob address is checked as the page that created it, because a blob address has no
             // network host of its own.
-            var inside = await scope.AllowRequest(SameOriginBlob(source, document) ? document : source);
+            bool inside;
+            try { inside = await scope.AllowRequest(SameOriginBlob(source, document) ? document : source); } catch (Exception) { inside = false; }
             if (!inside) {
                 if (lifetime == siteLifetime) siteStatus.Text = "The download address is outside this website’s allowed network.";
                 return;
