@@ -122,8 +122,9 @@ fi
 serve() {
     local conf=$1 run=$2 db=$3 plain=$4 tls=$5
     local news="su news -s /bin/sh -c"
-    # A pid that is gone, or a zombie left by a killed server, is not running.
-    running() { [ -s "$1" ] && kill -0 "$(cat "$1")" 2>/dev/null && ! grep -q '^State:.*zombie' "/proc/$(cat "$1")/status"; }
+    # Running only while the pid names a live innd or nnrpd: a pid that is gone, a zombie left by a
+    # killed server (empty command line) or a pid taken since by another process is not.
+    running() { [ -s "$1" ] && grep -qa "$(basename "$1" | sed 's/[-.].*//')" "/proc/$(cat "$1")/cmdline" 2>/dev/null; }
     install -d -o news -g news -m 775 "$run"
     if running "$run/innd.pid" && [ $changed = 1 ]; then
         $news "INNCONF=$conf $NEWS/ctlinnd -t 30 shutdown restart" >/dev/null || true
