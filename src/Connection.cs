@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net.Security;
@@ -136,8 +137,8 @@ internal static class Yenc {
     return true;
   }
 
-  private static System.Collections.Generic.Dictionary<string, string> Fields(string text) {
-    var result = new System.Collections.Generic.Dictionary<string, string>(StringComparer.Ordinal);
+  private static Dictionary<string, string> Fields(string text) {
+    var result = new Dictionary<string, string>(StringComparer.Ordinal);
     foreach (string field in text.Split(' ')) {
       int equals = field.IndexOf('=');
       if (equals <= 0) continue;
@@ -148,7 +149,7 @@ internal static class Yenc {
     return result;
   }
 
-  private static long Number(System.Collections.Generic.Dictionary<string, string> fields, string key) {
+  private static long Number(Dictionary<string, string> fields, string key) {
     string text;
     long value;
     if (!fields.TryGetValue(key, out text) || !long.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out value))
@@ -156,7 +157,7 @@ internal static class Yenc {
     return value;
   }
 
-  private static uint? Checksum(System.Collections.Generic.Dictionary<string, string> fields, string key) {
+  private static uint? Checksum(Dictionary<string, string> fields, string key) {
     string text;
     if (!fields.TryGetValue(key, out text)) return null;
 
@@ -194,7 +195,7 @@ internal static class Yenc {
       // Two bytes per line count the CRLF, so the cap tracks wire size, allowing doubled escapes
       // on the 32 MiB part limit plus 64 KiB of headers.
       actual += raw.Count + 2;
-      if (actual > (Yenc.MaxPart * 2L) + 64 * 1024) throw new InvalidDataException("An article exceeded the supported size.");
+      if (actual > MaxPart * 2L + 64 * 1024) throw new InvalidDataException("An article exceeded the supported size.");
       // Lines after a valid trailer are drained so the next pipelined response starts cleanly.
       if (validEnd) continue;
       if (!begin) {
@@ -265,8 +266,7 @@ internal static class Yenc {
       }
     }
     if (!validEnd) {
-      string reason = begin ? "The yEnc article ended before its checksum trailer." : "This article does not contain a supported yEnc binary.";
-      throw new InvalidDataException(reason);
+      throw new InvalidDataException(begin ? "The yEnc article ended before its checksum trailer." : "This article does not contain a supported yEnc binary.");
     }
   }
 }
@@ -293,14 +293,14 @@ internal sealed class NewsConnection : IArticleChannel, IDisposable {
     // IPv6 literals may be bracketed; the brackets are stripped and an IPv6 socket used.
     if (Uri.CheckHostName(host) == UriHostNameType.IPv6) {
       host = host.Trim('[', ']');
-      socket = new TcpClient(System.Net.Sockets.AddressFamily.InterNetworkV6);
+      socket = new TcpClient(AddressFamily.InterNetworkV6);
     } else socket = new TcpClient();
     // Closing the socket on cancellation unblocks any pending read or write.
     registration = token.Register(socket.Close);
     try {
       token.ThrowIfCancellationRequested();
       IAsyncResult connecting = socket.BeginConnect(host, port, null, null);
-      using (System.Threading.WaitHandle complete = connecting.AsyncWaitHandle) {
+      using (WaitHandle complete = connecting.AsyncWaitHandle) {
         if (!complete.WaitOne(TimeSpan.FromSeconds(15))) throw new IOException("Timed out connecting to the news server.");
         socket.EndConnect(connecting);
       }

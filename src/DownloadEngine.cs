@@ -30,21 +30,21 @@ public static class DownloadEngine
     // filename in the conventional subject.
     private static string? SuggestedName(XElement file, out bool conflict)
     {
-        // Example: subject "x [1/3] \"a.rar\" yEnc" gives last = a.rar; with three or more quotes
-        // last stays null, so an ambiguous subject never supplies a name.
+        // Example: subject "x [1/3] \"a.rar\" yEnc" gives quoted = a.rar; with three or more quotes
+        // quoted stays null, so an ambiguous subject never supplies a name.
         var name = (string?)file.Attribute("name");
         var subject = (string?)file.Attribute("subject") ?? "";
         var first = subject.IndexOf('"');
         var second = first < 0 ? -1 : subject.IndexOf('"', first + 1);
-        var last = second >= 0 && subject.IndexOf('"', second + 1) < 0
+        var quoted = second >= 0 && subject.IndexOf('"', second + 1) < 0
             ? subject.Substring(first + 1, second - first - 1) : null;
         // A name= that is unusable, or that disagrees with a quoted subject name (ignoring case),
         // marks the file conflicting even when a fallback name is still returned.
         conflict = name is not null
             && (!OutputNames.Valid(name) || first >= 0
-                && !string.Equals(name, last, StringComparison.OrdinalIgnoreCase));
+                && !string.Equals(name, quoted, StringComparison.OrdinalIgnoreCase));
         if (OutputNames.Valid(name)) return name;
-        return OutputNames.Valid(last) ? last : null;
+        return OutputNames.Valid(quoted) ? quoted : null;
     }
 
     // Subject-derived NFO only: multi-article NFOs could never become optional,
@@ -77,7 +77,7 @@ public static class DownloadEngine
     internal static List<NzbFile> ReadNzb(string path)
     {
         // The whole manifest is loaded into memory, so cap its size first.
-        if (new FileInfo(path).Length > 67108864L)
+        if (new FileInfo(path).Length > JobStore.MaxManifest)
             throw new InvalidDataException("This NZB exceeds the 64 MiB"
                 + " manifest limit.");
         // DTDs and external resolution are off so the parser never fetches outside content, and
@@ -86,7 +86,7 @@ public static class DownloadEngine
         {
             DtdProcessing = DtdProcessing.Ignore,
             XmlResolver = null,
-            MaxCharactersInDocument = 67108864L
+            MaxCharactersInDocument = JobStore.MaxManifest
         };
         using var reader = XmlReader.Create(path, settings);
         var document = XDocument.Load(reader);
@@ -312,7 +312,7 @@ public static class DownloadEngine
         scratch ??= Path.Combine(parent, ".signal-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(scratch);
         var workingRoot = Path.Combine(scratch, "out");
-        var temporaryToTemporary = new Dictionary<StagedDownloadFile, string>();
+        var movedFiles = new Dictionary<StagedDownloadFile, string>();
         var keepScratch = false;
         var completed = false;
         long complete = 0, total = 0;
@@ -381,27 +381,27 @@ public static class DownloadEngine
                 token.ThrowIfCancellationRequested();
                 if (omitted.Contains(file)) continue;
                 file.Verify(token);
-                var loggical = file.Manifest.SuggestedName;
+                var suggestedName = file.Manifest.SuggestedName;
                 // A suggested name is used only when it is conflict-free and unique across the
                 // NZB; otherwise SelectName picks the name unaided.
-                if (file.Manifest.ConflictingName || loggical is null
-                    || !uniqueSuggestions.Contains(loggical)) loggical = null;
-                var destination = Path.Combine(workingRoot, file.SelectName(loggical));
+                if (file.Manifest.ConflictingName || suggestedName is null
+                    || !uniqueSuggestions.Contains(suggestedName)) suggestedName = null;
+                var destination = Path.Combine(workingRoot, file.SelectName(suggestedName));
                 if (File.Exists(destination))
                     throw new InvalidDataException("Two NZB files have the same output name.");
                 // Each move is recorded so a pause can return files to their staged temporary
                 // paths.
                 File.Move(file.Temporary, destination);
-                temporaryToTemporary.Add(file, destination); paths.Add(destination);
-                if (loggical != null) suggestions[destination] = loggical;
+                movedFiles.Add(file, destination); paths.Add(destination);
+                if (suggestedName != null) suggestions[destination] = suggestedName;
                 if (file.NeedsParity) singlePars.Add(destination);
             }
             var integrity = Par2Integrity.Verify(paths, singlePars, token,
                 omitted.Select(s => s.Manifest.SuggestedName));
-            var active = OutputFinalizer.ArchiveNames(
+            var aliases = OutputFinalizer.ArchiveNames(
                 paths, integrity.OriginalNames, suggestions);
             var result = ArchiveExtractor.Extract(paths, workingRoot,
-                BeforeExtract, token, active);
+                BeforeExtract, token, aliases);
             token.ThrowIfCancellationRequested();
             // Without the .nfo nothing else confirms the set, so the job is rejected unless an
             // archive was extracted or a media payload was found.
@@ -443,7 +443,7 @@ public static class DownloadEngine
                     OutputNames.RemoveScratch(folder);
                 // A receipt that cannot be written does not stop recovery.
                 try { result.RetryDigest = RetryReceipt.Record(workingRoot, paths,
-                    active, integrity, token, suggestions); }
+                    aliases, integrity, token, suggestions); }
                 catch (IOException) { } catch (UnauthorizedAccessException) { }
                 token.ThrowIfCancellationRequested();
                 // Tries "Name", then "Name (2)", "Name (3)" and so on until the move succeeds.
@@ -486,7 +486,7 @@ public static class DownloadEngine
                 // Files are closed before being moved back, since open handles would block the
                 // moves.
                 foreach (var file in staged) file.Dispose();
-                foreach (var moved in temporaryToTemporary)
+                foreach (var moved in movedFiles)
                     File.Move(moved.Value, moved.Key.Temporary);
                 OutputNames.RemoveScratch(workingRoot);
                 // If Save throws, a resumed job's scratch is still kept because its earlier

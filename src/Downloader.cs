@@ -23,8 +23,7 @@ using System.Threading;
 using System.Xml;
 
 namespace AlnoTec {
-// A narrowly scoped helper that turns unbounded concurrent downloads into a
-// fixed pool, sized by the configured connections setting.
+// A fixed pool of download workers, sized by the configured connections setting.
 internal sealed class SegmentWorkers : IDisposable {
     private readonly int maximum;
     /// <summary>
@@ -45,7 +44,7 @@ internal sealed class SegmentWorkers : IDisposable {
         // limit of 1, runs inline on the caller.
         int desired = Math.Min(length, maximum);
         if (desired <= 1) {
-            // Preserve the old zero-overhead path for a single connection.
+            // A single worker runs the loop inline, with no pool overhead.
             for (int i = 0; i < length; i++) {
                 token.ThrowIfCancellationRequested();
                 process(i);
@@ -174,7 +173,7 @@ namespace AlnoTec {
                         throw new IOException("The saved job folder contains a redirected path. Use a regular folder for extraction.");
                 }
                 var candidates = new List<string>();
-                string receiptPath = Path.Combine(folder.FullName, ".signal-retry.xml");
+                string receiptPath = Path.Combine(folder.FullName, RetryReceipt.Name);
                 // The receipt is held with read sharing only, so it cannot be rewritten between
                 // Load and the fingerprint check.
                 if (guarded) sources.Add(Pin(receiptPath, FileShare.Read));

@@ -37,8 +37,8 @@ namespace AlnoTec
                 throw new ArgumentException("Enter a hostname or IP address without a protocol or path.");
             if (port < 1 || port > 65535)
                 throw new ArgumentException("Enter a port from 1 to 65535.");
-            if (connections < 1 || connections > 100)
-                throw new ArgumentException("Enter a connection limit from 1 to " + 100 + ".");
+            if (connections < 1 || connections > DownloadEngine.MaxConnections)
+                throw new ArgumentException("Enter a connection limit from 1 to " + DownloadEngine.MaxConnections + ".");
             if (priority < 1 || priority > 3)
                 throw new ArgumentException("Choose a server priority from 1 to 3.");
             // Login is all or nothing: both fields set, or both empty for anonymous access.

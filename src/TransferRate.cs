@@ -49,18 +49,18 @@ namespace AlnoTec
     internal void Progress(DownloadProgress state)
     {
       if(null==report) return;
-      bool stage;
+      bool stageChanged;
       lock(gate)
       {
         // Only a change of stage is reported at once. Updates within the same stage are stored and
         // left for the timer to report.
-        stage=latest==null||latest.Stage!=state.Stage;
+        stageChanged=latest==null||latest.Stage!=state.Stage;
         state.ActiveConnections=Volatile.Read(ref connections);
         state.ConnectionLimit=connectionLimit;
         latest=state;
         // After Dispose, a new stage is still recorded but not reported and the samples are not
         // reset.
-        if(!stage||closed) return;
+        if(!stageChanged||closed) return;
         // A resumed part or a rebuild changes the accounting base. Never report
         // a rate that spans that change because it would show unrelated bytes.
         samples.Clear();
