@@ -69,7 +69,7 @@ namespace AlnoTec
             {
                 string actual;
                 if (aliases == null || !aliases.TryGetValue(path, out actual)) actual = Path.GetFileName(path);
-                int part; bool modern; string set = GroupName(actual, out part, out modern);
+                int part; string set = GroupName(actual, out part, out _);
                 // Split ZIP, 7z or numbered binary parts are skipped, with the note added only
                 // once.
                 if (Regex.IsMatch(actual, @"(?:\.z\d{2}|\.\d{3})$", RegexOptions.IgnoreCase)) { if (!notes.Contains("Split ZIP, 7z or binary volumes were saved for manual extraction.")) notes.Add("Split ZIP, 7z or binary volumes were saved for manual extraction."); continue; }
@@ -90,23 +90,23 @@ namespace AlnoTec
                 try
                 {
                     // The negation of this flag is passed to Validate for each volume.
-                    bool modern = ordered.Length > 1 || set.Key.EndsWith(".part#.rar", StringComparison.OrdinalIgnoreCase) || oldRar.IsMatch(Path.GetFileName(archive));
+                    bool volumeSet = ordered.Length > 1 || set.Key.EndsWith(".part#.rar", StringComparison.OrdinalIgnoreCase) || oldRar.IsMatch(Path.GetFileName(archive));
                     // Part numbers must run exactly 1..n. A gap or a duplicate throws; for
                     // example, keys 1,2,4 fail at the third entry, which expects 3.
                     if (ordered.Where((p, i) => p.Key != i + 1).Any()) throw new InvalidDataException("The RAR volume sequence is incomplete.");
                     var lengths = new long[ordered.Length];
                     // Every volume's header is checked before anything is joined. The length from
                     // Validate is how many bytes of that volume go into the joined file.
-                    for (int i = 0; i < ordered.Length; i++) { VerifySignature(ordered[i].Value, ext); if (ext == ".rar") lengths[i] = RarVolume.Validate(ordered[i].Value, i, ordered.Length, token, !modern); }
+                    for (int i = 0; i < ordered.Length; i++) { VerifySignature(ordered[i].Value, ext); if (ext == ".rar") lengths[i] = RarVolume.Validate(ordered[i].Value, i, ordered.Length, token, !volumeSet); }
                     if (ordered.Length == 1) Unpack(archive, staging, token);
                     else
                     {
                         // The joined copy sits beside the output and is always deleted in the
                         // finally, whether or not unpacking succeeds.
-                        string coherent = Path.Combine(root, ".volumes-" + Guid.NewGuid().ToString("N"));
+                        string joined = Path.Combine(root, ".volumes-" + Guid.NewGuid().ToString("N"));
                         try
                         {
-                            using (var output = new FileStream(coherent, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                            using (var output = new FileStream(joined, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                             {
                                 byte[] copy = new byte[65536];
                                 for (int i = 0; i < ordered.Length; i++)
@@ -118,9 +118,9 @@ namespace AlnoTec
                                     while (remaining > 0) { token.ThrowIfCancellationRequested(); int read = input.Read(copy, 0, (int)Math.Min(remaining, copy.Length)); if (read == 0) throw new InvalidDataException("A RAR volume was truncated during extraction."); output.Write(copy, 0, read); remaining -= read; }
                                 }
                             }
-                            Unpack(coherent, staging, token);
+                            Unpack(joined, staging, token);
                         }
-                        finally { File.Delete(coherent); }
+                        finally { File.Delete(joined); }
                     }
                     string name = OutputNames.JobName(Path.GetFileNameWithoutExtension(set.Key).Replace(".part#", "")) + " (extracted)";
                     if (!Directory.EnumerateFiles(staging, "*", SearchOption.AllDirectories).Any()) throw new InvalidDataException("The archive produced no files.");
@@ -191,12 +191,12 @@ namespace AlnoTec
                     process.BeginErrorReadLine();
                     // Closing stdin keeps tar from waiting on input.
                     process.StandardInput.Close();
-                    var thread = process.StandardOutput.BaseStream;
-                    ReadTar(thread, directory, token);
+                    var stdout = process.StandardOutput.BaseStream;
+                    ReadTar(stdout, directory, token);
                     // After the end-of-archive block, only zero padding is accepted, capped at 1
                     // MiB.
                     var tail = new byte[8192]; int total = 0, read;
-                    while ((read = thread.Read(tail, 0, tail.Length)) > 0)
+                    while ((read = stdout.Read(tail, 0, tail.Length)) > 0)
                     {
                         total += read;
                         if (total > 1048576 || tail.Take(read).Any(b => b != 0)) throw new InvalidDataException("Unexpected data after the archive.");

@@ -49,29 +49,29 @@ namespace AlnoTec
         {
             if (reader.ReadInt32() != Format)
                 throw new InvalidDataException("Unknown paused download format.");
-            string value = reader.ReadString();
+            string scratch = reader.ReadString();
             string owner = reader.ReadString();
             Guid ignored;
             Guid ownerID;
-            string leaf = Path.GetFileName(value);
+            string leaf = Path.GetFileName(scratch);
             // The folder must be an absolute, normalised path whose leaf is ".signal-" followed by
             // a 32-digit GUID, and the owner must also be such a GUID.
-            if (!Path.IsPathRooted(value) || value != Path.GetFullPath(value)
+            if (!Path.IsPathRooted(scratch) || scratch != Path.GetFullPath(scratch)
                 || !leaf.StartsWith(".signal-", StringComparison.Ordinal)
                 || !Guid.TryParseExact(leaf.Substring(8), "N", out ignored)
                 || !Guid.TryParseExact(owner, "N", out ownerID))
                 throw new InvalidDataException("Invalid paused download path.");
-            string root = Path.GetPathRoot(value);
+            string root = Path.GetPathRoot(scratch);
             // An unplugged drive throws IOException, which is not counted as a bad record, so the
             // pause is kept rather than discarded.
             if (!Directory.Exists(root))
                 throw new IOException("The drive containing this paused download is unavailable. Reconnect it and retry.");
-            string marker = Path.Combine(value, Marker);
-            if (!Regular(value) || (File.GetAttributes(value) & FileAttributes.Directory) == 0
+            string marker = Path.Combine(scratch, Marker);
+            if (!Regular(scratch) || (File.GetAttributes(scratch) & FileAttributes.Directory) == 0
                 || !Regular(marker) || new FileInfo(marker).Length > 16384L
                 || File.ReadAllText(marker) != record + "\n" + owner)
                 throw new InvalidDataException("The saved download staging folder is unavailable.");
-            return value;
+            return scratch;
         }
 
         internal StagedDownloadFile[] Restore(List<NzbFile> files, out string scratch, CancellationToken token)
@@ -96,11 +96,11 @@ namespace AlnoTec
                     for (int i = 0; i < restored.Length; i++)
                     {
                         token.ThrowIfCancellationRequested();
-                        StagedDownloadFile depot = new StagedDownloadFile(files[i], location, true, names[i]);
-                        if (File.Exists(depot.Temporary) && !Regular(depot.Temporary))
+                        StagedDownloadFile piece = new StagedDownloadFile(files[i], location, true, names[i]);
+                        if (File.Exists(piece.Temporary) && !Regular(piece.Temporary))
                             throw new InvalidDataException("A paused file is redirected.");
-                        depot.ReadCheckpoint(reader, copy, token);
-                        restored[i] = depot;
+                        piece.ReadCheckpoint(reader, copy, token);
+                        restored[i] = piece;
                     }
                     // The whole record must be read, and the folder may hold only the marker and
                     // the listed piece files, with no subfolders or links.
@@ -111,9 +111,9 @@ namespace AlnoTec
                                     && !leaves.Contains(Path.GetFileName(path)))))
                         throw new InvalidDataException("Unexpected files in the paused download.");
                     // Pieces that hold no data are deleted so they start again from empty.
-                    foreach (StagedDownloadFile depot in restored)
-                        if (!depot.HasData && File.Exists(depot.Temporary))
-                            File.Delete(depot.Temporary);
+                    foreach (StagedDownloadFile piece in restored)
+                        if (!piece.HasData && File.Exists(piece.Temporary))
+                            File.Delete(piece.Temporary);
                     scratch = location;
                     return restored;
                 }
@@ -131,27 +131,27 @@ namespace AlnoTec
 
         internal void Save(string scratch, StagedDownloadFile[] stages, int percent)
         {
-            string owner = Path.Combine(scratch, Marker);
-            string expected;
+            string markerPath = Path.Combine(scratch, Marker);
+            string ownerId;
             // Reuses the owner ID already in the marker so saving again keeps the folder tied to
             // the same record.
-            if (Exists && File.Exists(owner))
+            if (Exists && File.Exists(markerPath))
             {
-                string prior = File.ReadAllText(owner);
+                string prior = File.ReadAllText(markerPath);
                 string prefix = record + "\n";
                 if (!prior.StartsWith(prefix, StringComparison.Ordinal))
                     throw new IOException("A paused job marker is inconsistent.");
-                expected = prior.Substring(prefix.Length);
+                ownerId = prior.Substring(prefix.Length);
             }
             else
             {
-                expected = Guid.NewGuid().ToString("N");
+                ownerId = Guid.NewGuid().ToString("N");
                 // CreateNew fails if a marker was left without a record, rather than overwriting
                 // it.
-                using (FileStream marker = new FileStream(owner, FileMode.CreateNew,
+                using (FileStream marker = new FileStream(markerPath, FileMode.CreateNew,
                     FileAccess.Write, FileShare.None))
                 using (StreamWriter writer = new StreamWriter(marker, new UTF8Encoding(false)))
-                    writer.Write(record + "\n" + expected);
+                    writer.Write(record + "\n" + ownerId);
             }
             // Written to a unique temporary file and then swapped in, so a crash never leaves a
             // half-written record.
@@ -164,12 +164,12 @@ namespace AlnoTec
                 {
                     writer.Write(Format);
                     writer.Write(scratch);
-                    writer.Write(expected);
+                    writer.Write(ownerId);
                     writer.Write(stages.Length);
-                    foreach (StagedDownloadFile depot in stages)
-                        writer.Write(Path.GetFileName(depot.Temporary));
-                    foreach (StagedDownloadFile depot in stages)
-                        depot.SaveCheckpoint(writer);
+                    foreach (StagedDownloadFile piece in stages)
+                        writer.Write(Path.GetFileName(piece.Temporary));
+                    foreach (StagedDownloadFile piece in stages)
+                        piece.SaveCheckpoint(writer);
                     writer.Flush();
                     // Flushed to disk before the replace so the new record is complete once it is
                     // in place.

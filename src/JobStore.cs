@@ -30,24 +30,24 @@ namespace AlnoTec
                 if (!Guid.TryParseExact(Path.GetFileName(folder), "N", out parsedId)) continue;
                 try
                 {
-                    XElement root;
+                    XElement element;
                     using (XmlReader raw = XmlReader.Create(Path.Combine(folder, "job.xml"), new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 32768 }))
-                        root = XElement.Load(raw);
+                        element = XElement.Load(raw);
                     var job = new Job
                     {
                         Id = parsedId.ToString("N"),
-                        Title = (string)root.Element("title"),
-                        State = (string)root.Element("state"),
-                        Note = (string)root.Element("note"),
-                        Output = (string)root.Element("output"),
-                        RevealFile = (string)root.Element("reveal"),
-                        RetryDigest = (string)root.Element("retryDigest"),
-                        Created = (DateTime)root.Element("created")
+                        Title = (string)element.Element("title"),
+                        State = (string)element.Element("state"),
+                        Note = (string)element.Element("note"),
+                        Output = (string)element.Element("output"),
+                        RevealFile = (string)element.Element("reveal"),
+                        RetryDigest = (string)element.Element("retryDigest"),
+                        Created = (DateTime)element.Element("created")
                     };
                     int storedPercent;
                     // A stored percent is clamped to the range 0 to 100. A missing or non-numeric
                     // value keeps the default.
-                    if (int.TryParse((string)root.Element("percent"), out storedPercent)) job.Percent = Math.Max(0, Math.Min(100, storedPercent));
+                    if (int.TryParse((string)element.Element("percent"), out storedPercent)) job.Percent = Math.Max(0, Math.Min(100, storedPercent));
                     // An entry left in Removing means a removal was cut short. The removal is
                     // finished now. If files are still locked, the entry stays listed so the user
                     // can retry.
@@ -86,8 +86,7 @@ namespace AlnoTec
             {
                 try
                 {
-                    XmlReader reader;
-                    using (reader = XmlReader.Create(orderPath, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 65536 }))
+                    using (XmlReader reader = XmlReader.Create(orderPath, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 65536 }))
                     {
                         Dictionary<string, Job> byId = Jobs.ToDictionary(j => j.Id);
                         var ordered = new List<Job>();
@@ -210,13 +209,13 @@ namespace AlnoTec
         }
         internal void Save(Job job)
         {
-            var root = new XElement("job", new XElement("title", job.Title), new XElement("state", job.State),
+            var element = new XElement("job", new XElement("title", job.Title), new XElement("state", job.State),
                 new XElement("created", job.Created.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture)),
                 new XElement("note", job.Note ?? ""), new XElement("output", job.Output ?? ""), new XElement("percent", job.Percent));
-            if (!string.IsNullOrEmpty(job.RevealFile)) root.Add(new XElement("reveal", job.RevealFile));
-            if (!string.IsNullOrEmpty(job.RetryDigest)) root.Add(new XElement("retryDigest", job.RetryDigest));
-            string destination = Path.Combine(this.root, job.Id, "job.xml"), staged = destination + ".tmp";
-            root.Save(staged);
+            if (!string.IsNullOrEmpty(job.RevealFile)) element.Add(new XElement("reveal", job.RevealFile));
+            if (!string.IsNullOrEmpty(job.RetryDigest)) element.Add(new XElement("retryDigest", job.RetryDigest));
+            string destination = Path.Combine(root, job.Id, "job.xml"), staged = destination + ".tmp";
+            element.Save(staged);
             if (File.Exists(destination)) File.Replace(staged, destination, null); else File.Move(staged, destination);
         }
         private void RemoveFiles(Job job)

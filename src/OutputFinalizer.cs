@@ -15,7 +15,7 @@ namespace AlnoTec
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool CreateHardLink(string newName, string existingName, IntPtr reserved);
 
-        private static readonly HashSet<string> media = new HashSet<string>(
+        private static readonly HashSet<string> mediaExtensions = new HashSet<string>(
             ".mp4 .m4v .m4a .mov .mkv .mka .webm .avi .wmv .asf .mpg .mpeg .m2v .ts .m2ts .mts .vob .flv .ogv .3gp .3g2 .mp3 .mp2 .aac .ac3 .eac3 .dts .flac .wav .wma .opus .ogg .oga .aiff .aif .ape .alac"
             .Split(' '), StringComparer.OrdinalIgnoreCase);
         private static readonly Regex hashName = new Regex(
@@ -41,7 +41,7 @@ namespace AlnoTec
 
         internal static bool IsPlayable(string path)
         {
-            return !string.IsNullOrEmpty(path) && media.Contains(Path.GetExtension(path));
+            return !string.IsNullOrEmpty(path) && mediaExtensions.Contains(Path.GetExtension(path));
         }
 
         internal static bool IsArchiveName(string name)
@@ -59,7 +59,7 @@ namespace AlnoTec
                 if (new FileInfo(file).Length == 0) continue;
                 string declared;
                 verification.OriginalNames.TryGetValue(file, out declared);
-                if (IsPlayable(declared ?? file) || media.Contains(Signature(file))) return true;
+                if (IsPlayable(declared ?? file) || mediaExtensions.Contains(Signature(file))) return true;
             }
             return false;
         }
@@ -343,20 +343,20 @@ namespace AlnoTec
                         StringComparison.OrdinalIgnoreCase))
                     name = hint;
             }
-            string hintType = IsPlayable(name) ? Path.GetExtension(name).ToLowerInvariant() : "";
+            string nameType = IsPlayable(name) ? Path.GetExtension(name).ToLowerInvariant() : "";
             // Artwork hints are kept only when their extension matches the detected image format,
             // so ReleaseArtwork can test the hint's stem.
             string imageHint = artwork && !declaredValid && MatchesImageFormat(hint, signature) ? hint : null;
             // Images never get a media type. Otherwise content detection wins over the name's
             // extension.
-            string type = image ? "" : (media.Contains(signature) ? signature : hintType);
+            string type = image ? "" : (mediaExtensions.Contains(signature) ? signature : nameType);
             // Keep the more specific audio/video label of the same container family.
-            if (type == ".mp4" && (hintType == ".m4v" || hintType == ".m4a")) type = hintType;
-            if (type == ".mkv" && hintType == ".mka") type = hintType;
+            if (type == ".mp4" && (nameType == ".m4v" || nameType == ".m4a")) type = nameType;
+            if (type == ".mkv" && nameType == ".mka") type = nameType;
             bool rename = type != "" && Opaque(name);
             // A readable name whose extension disagrees with the detected type is given the
             // detected extension.
-            if (!rename && type != "" && hintType != type)
+            if (!rename && type != "" && nameType != type)
                 name = Path.GetFileNameWithoutExtension(name) + type;
             string archiveParent = archiveRoot != null
                 ? Path.GetDirectoryName(path.Substring(archiveRoot.Length + 1)) ?? "" : "";
