@@ -235,17 +235,14 @@ namespace AlnoTec
             string temp = Path.Combine(directory, Guid.NewGuid().ToString("N") + ".tmp");
             try
             {
-                FileStream file = null;
-                try
+                // The data goes to a uniquely named temporary file in the same folder and is
+                // flushed to disk. That file then replaces the target, so a crash never leaves a
+                // half-written settings.dat.
+                using (FileStream file = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
-                    // The data goes to a uniquely named temporary file in the same folder and is
-                    // flushed to disk. That file then replaces the target, so a crash never leaves
-                    // a half-written settings.dat.
-                    file = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None);
                     file.Write(protectedBytes, 0, protectedBytes.Length);
                     file.Flush(true);
                 }
-                finally { if (file != null) file.Dispose(); }
                 if (File.Exists(path)) File.Replace(temp, path, null);
                 else try { File.Move(temp, path); }
                 catch (IOException) { if (!File.Exists(path)) throw; File.Replace(temp, path, null); }

@@ -252,8 +252,7 @@ namespace AlnoTec
     // Keep alternate spellings of loopback or LAN hosts on the configured route.
     private static bool IsLocal(Uri uri)
     {
-      string text=uri.IdnHost.Trim('[', ']');
-      string host=text.TrimEnd('.').ToLowerInvariant();
+      string host=uri.IdnHost.Trim('[', ']').TrimEnd('.').ToLowerInvariant();
       IPAddress address;
       if(IPAddress.TryParse(host, out address)) return !PublicAddress(address);
       // A single-label name like "router" is treated as local.

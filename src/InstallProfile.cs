@@ -85,12 +85,12 @@ namespace AlnoTec
         // The new name is flushed before use, so every later start resolves the same folder.
         key.SetValue("Profile", profile, RegistryValueKind.String); key.Flush();
       }
-      Guid unused;
-      if(false==Guid.TryParseExact(profile, "N", out unused))
+      Guid profileId;
+      if(false==Guid.TryParseExact(profile, "N", out profileId))
         throw new InvalidDataException(
         "The AlnoTec profile identity is invalid. Run Setup again.");
       // The path uses the parsed GUID, so the folder name is always in canonical 32-digit form.
-      return Path.Combine(root, "Profiles", unused.ToString("N"));
+      return Path.Combine(root, "Profiles", profileId.ToString("N"));
     }
     internal static string TakeReleaseReceipt()
     {
@@ -117,7 +117,7 @@ namespace AlnoTec
     /// <summary>
     /// The default connection limit matches the starting limit used in TransferRate.
     /// </summary>
-    public int Percent, ActiveConnections, ConnectionLimit=100;
+    public int Percent, ActiveConnections, ConnectionLimit=DownloadEngine.DefaultConnections;
     public double BytesPerSecond;
     public DateTime Created;
   }

@@ -21,7 +21,7 @@ namespace AlnoTec
     private long firstRead;
     private long lastRead;
     private int connections;
-    private int connectionLimit = 100;
+    private int connectionLimit = DownloadEngine.DefaultConnections;
     private bool closed;
     private DownloadProgress latest;
     private ExceptionDispatchInfo callbackError;

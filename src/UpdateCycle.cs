@@ -67,8 +67,8 @@ internal sealed class UpdateCycle
 
         // An install request with nothing discovered yet has no release to fetch and reports
         // Current.
-        var waiting = Available;
-        if (waiting == null)
+        var pending = Available;
+        if (pending == null)
             return UpdateOutcome.Current;
 
         // Asked only before the first download; once an installer is waiting, later calls go
@@ -77,7 +77,7 @@ internal sealed class UpdateCycle
         {
             // a waiting installer commits to the launch flow;
             // the question waits for the release after it
-            if (approveMigration == null || !approveMigration(waiting))
+            if (approveMigration == null || !approveMigration(pending))
                 return UpdateOutcome.PortableUnchanged;
         }
 
@@ -85,16 +85,16 @@ internal sealed class UpdateCycle
         {
             // Downloads only when nothing is waiting, so a retry after WaitingForIdle reuses the
             // same file.
-            installer ??= await download(waiting, progress, token);
+            installer ??= await download(pending, progress, token);
             token.ThrowIfCancellationRequested();
 
             // Checked only after the installer is on disk, so a busy desktop returns
             // WaitingForIdle and keeps it; the next call skips the download and only rechecks
             // busy.
-            if (busy!())
+            if (busy())
                 return UpdateOutcome.WaitingForIdle;
 
-            launch(waiting, installer!);
+            launch(pending, installer);
             // Cleared only after launch returns; if launch throws, the catch clears it too.
             installer = null;
             Available = null;

@@ -384,13 +384,11 @@ namespace AlnoTec
         {
             // Each run stages into a fresh GUID-named folder under temp so concurrent runs never
             // share a file.
-            var staged = new Func<string>(() => Path.Combine(
+            var directory = Path.Combine(
                 Path.GetTempPath(),
-                "AlnoTec-VLC-" + Guid.NewGuid().ToString("N")));
-            var directory = staged();
+                "AlnoTec-VLC-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
-            string path;
-            path = Path.Combine(directory, "VLC-x64.msi");
+            string path = Path.Combine(directory, "VLC-x64.msi");
             var removeStaged = true;
             try
             {
@@ -490,27 +488,18 @@ namespace AlnoTec
                         return;
                     }
                     progress.Report(100);
-                    var scope = new
-                    {
-                        Path = path,
-                        Repair = repair,
-                    };
                     var info = new ProcessStartInfo
                     {
                         FileName = Path.Combine(
                             Environment.SystemDirectory, "msiexec.exe"),
-                        Arguments = InstallArguments(scope.Path, scope.Repair),
+                        Arguments = InstallArguments(path, repair),
                         UseShellExecute = true,
                         Verb = "runas",
                         WorkingDirectory = Environment.SystemDirectory,
                     };
                     // The start time is taken before msiexec launches so its events fall inside
                     // the query window.
-                    var transaction = new
-                    {
-                        Started = DateTime.UtcNow,
-                    };
-                    Func<int?>? transactionCode = null;
+                    var started = DateTime.UtcNow;
                     using (var process = Process.Start(info))
                     {
                         Func<int?> exitCode = () =>
@@ -531,20 +520,16 @@ namespace AlnoTec
                             throw new IOException(
                                 "Windows did not return a VLC installer process.");
                         }
-                        var trackedProcess = new
-                        {
-                            Id = process.Id,
-                        };
+                        var installerProcessId = process.Id;
                         try
                         {
                             await WaitForSetup(
                                 exitCode,
-                                transactionCode =
-                                    () => ReadTransactionResult(
-                                        scope.Path,
-                                        trackedProcess.Id,
-                                        transaction.Started,
-                                        scope.Repair,
+                                () => ReadTransactionResult(
+                                        path,
+                                        installerProcessId,
+                                        started,
+                                        repair,
                                         ProductName,
                                         ProductVersion,
                                         Manufacturer),
