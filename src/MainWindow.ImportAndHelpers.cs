@@ -28,8 +28,8 @@ namespace AlnoTec
             if (viewToken != null)
                 viewToken.Cancel();
             maintenanceCancellation.Cancel();
-            if (transfer != null)
-                transfer.Cancel();
+            if (transferCancellation != null)
+                transferCancellation.Cancel();
             DisposeSite();
             if (newsAccountView != null)
             {
@@ -40,7 +40,7 @@ namespace AlnoTec
                 draftNewsPassword.Clear();
         }
 
-        private bool RunnableInlineJob(Job j)
+        private bool RunnableJob(Job j)
         {
             // A queued job can run with only its local files, or otherwise only when a news server
             // is configured.
@@ -129,7 +129,7 @@ namespace AlnoTec
                 glyph = new System.Windows.Shapes.Path
                 {
                     Data = cloud,
-                    Fill = Ui.B("#B1B9B4"),
+                    Fill = Ui.Brush("#B1B9B4"),
                     Stretch = Stretch.Uniform,
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center
@@ -373,9 +373,6 @@ namespace AlnoTec
 
         async Task ImportStream(string title, Stream data)
         {
-            Func<Job> stage = new Func<Job>(delegate {
-                return queue.Stage(title, data);
-            });
             // The limit counts queued jobs plus imports still staging, so parallel imports cannot
             // each pass the check and together push the queue past 500 entries.
             if (queue.Jobs.Count + imports >= 500)
@@ -387,7 +384,7 @@ namespace AlnoTec
                 // thread; a changed value means this job belongs to a discarded queue and must not
                 // be appended.
                 int generation = queueGeneration;
-                Job staged = await Task.Run<Job>(stage);
+                Job staged = await Task.Run(() => queue.Stage(title, data));
                 if (generation != queueGeneration)
                 {
                     // If removing the stale staged job fails, it is re-added as "Removal pending"

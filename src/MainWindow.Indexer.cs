@@ -38,7 +38,7 @@ partial class MainWindow
         Ui.Place(toolbar, go, 8);
         toolbar.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         toolbar.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        var details = Ui.Columns(new double[] { 0, 8, 0 });
+        var details = Ui.Columns(0, 8, 0);
         bookmarksButton = Ui.Button("Bookmarks", "light");
         Grid.SetIsSharedSizeScope(toolbar, true);
         toolbar.ColumnDefinitions[2].SharedSizeGroup = "IndexerButton";
@@ -122,7 +122,7 @@ partial class MainWindow
             // Unnamed bookmarks show host plus path and fragment, leaving out a bare "/" path.
             var uri = new Uri(url); text = uri.Authority + (uri.PathAndQuery == "/" ? "" : uri.PathAndQuery) + uri.Fragment;
         }
-        var label = new TextBlock { Text = text, Foreground = Ui.B("#232A25"), TextWrapping = TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 420 };
+        var label = new TextBlock { Text = text, Foreground = Ui.Brush("#232A25"), TextWrapping = TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 420 };
         var item = BookmarkMenuItem(label);
         item.ToolTip = url; item.Tag = url;
         System.Windows.Automation.AutomationProperties.SetName(item, string.IsNullOrEmpty(bookmark.Name) ? url : bookmark.Name);
@@ -147,7 +147,7 @@ partial class MainWindow
         var dialog = new Window
         {
             Title = title, Owner = this, ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            ResizeMode = ResizeMode.NoResize, Width = 420, SizeToContent = SizeToContent.Height, Content = panel, Background = Ui.B("#F7F7F2"),
+            ResizeMode = ResizeMode.NoResize, Width = 420, SizeToContent = SizeToContent.Height, Content = panel, Background = Ui.Brush("#F7F7F2"),
         };
         save.Click += (_, _) => dialog.DialogResult = true;
         dialog.ContentRendered += (_, _) => { name.Focus(); name.SelectAll(); };
@@ -284,14 +284,14 @@ partial class MainWindow
         {
             if (!e.Cancel) currentNavigation = e.NavigationId;
             if (e.Cancel || !GeekNavigation.CanBrowse(e.Uri)) { discard(); return; }
-            var release = GeekNavigation.IsNzbDownload(e.Uri, "", "application/octet-stream");
+            var releaseLink = GeekNavigation.IsNzbDownload(e.Uri, "", "application/octet-stream");
             // A redirect keeps the navigation id, so a release link that redirects to a neutral
             // URL still counts as a release link.
-            if (pending?.Navigation == e.NavigationId && e.IsRedirected) release |= pending.ReleaseLink;
+            if (pending?.Navigation == e.NavigationId && e.IsRedirected) releaseLink |= pending.ReleaseLink;
             discard();
             // The query is kept but the fragment dropped, so later request and source comparisons
             // ignore anything after '#'.
-            pending = new() { Navigation = e.NavigationId, Url = new Uri(e.Uri).GetLeftPart(UriPartial.Query), ReleaseLink = release };
+            pending = new() { Navigation = e.NavigationId, Url = new Uri(e.Uri).GetLeftPart(UriPartial.Query), ReleaseLink = releaseLink };
         };
         core.WebResourceRequested += (_, e) =>
         {

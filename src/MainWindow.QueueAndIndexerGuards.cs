@@ -30,7 +30,7 @@ internal partial class MainWindow : Window {
             if (exiting || activeJob != null || queueStorageFailed) return;
         }
         if (queue.IsPaused) return;
-        var job = queue.Jobs.FirstOrDefault(RunnableInlineJob);
+        var job = queue.Jobs.FirstOrDefault(RunnableJob);
         if (job == null) return;
         // Jobs that already have local files are retried from those files, so no article
         // checkpoint is used.
@@ -51,8 +51,8 @@ internal partial class MainWindow : Window {
             if (page == "Downloads") Navigate("Downloads");
             return;
         }
-        transfer = new CancellationTokenSource();
-        var token = transfer.Token;
+        transferCancellation = new CancellationTokenSource();
+        var token = transferCancellation.Token;
         activeCheckpoint = checkpoint;
         if (page == "Downloads") Navigate("Downloads");
         var destination = settings.DownloadFolder;
@@ -60,7 +60,7 @@ internal partial class MainWindow : Window {
         var password = settings.NewsPassword;
         DownloadResult result;
         try {
-            var report = new Progress<DownloadProgress>(update => {
+            IProgress<DownloadProgress> report = new Progress<DownloadProgress>(update => {
                 // A job already pausing or being removed keeps its own state and note.
                 if (job.State != "Running") return;
                 job.Percent = update.Percent;
@@ -76,9 +76,9 @@ internal partial class MainWindow : Window {
             if (HasLocalFiles(job)) {
                 result = await Task.Run(() => ExtractionRetry.Run(job.Output, null, token, job.RetryDigest), token);
             } else if (Edition.IsPro) {
-                result = await Task.Run(() => DownloadEngine.RunServers(manifest, job.Title, destination, servers, ((IProgress<DownloadProgress>)report).Report, token, checkpoint), token);
+                result = await Task.Run(() => DownloadEngine.RunServers(manifest, job.Title, destination, servers, report.Report, token, checkpoint), token);
             } else {
-                result = await Task.Run(() => DownloadEngine.RunQueued(manifest, job.Title, destination, Providers.NewsHost, Providers.NewsPort, username, password, DownloadEngine.DefaultConnections, ((IProgress<DownloadProgress>)report).Report, token, checkpoint), token);
+                result = await Task.Run(() => DownloadEngine.RunQueued(manifest, job.Title, destination, Providers.NewsHost, Providers.NewsPort, username, password, DownloadEngine.DefaultConnections, report.Report, token, checkpoint), token);
             }
             job.Output = result.OutputDirectory;
             job.RevealFile = result.RevealFile;
@@ -136,8 +136,8 @@ internal partial class MainWindow : Window {
             activeCheckpoint = null;
             job.ActiveConnections = 0;
             job.BytesPerSecond = 0;
-            transfer.Dispose();
-            transfer = null;
+            transferCancellation.Dispose();
+            transferCancellation = null;
             ShowRailRate();
             RefreshFailedCount();
             // During exit the window closes only once no imports remain. Otherwise the queue moves

@@ -278,7 +278,7 @@ internal partial class MainWindow : Window
     private static void ShowStatus(TextBlock status, string text, string color)
     {
         status.Text = text;
-        status.Foreground = Ui.B(color);
+        status.Foreground = Ui.Brush(color);
         status.Visibility = Visibility.Visible;
     }
 
@@ -542,7 +542,7 @@ internal partial class MainWindow : Window
         };
         for (int n = 0; n < 6; n++)
         {
-            var dot = new Ellipse { Width = 3, Height = 3, Fill = Ui.B("#758378") };
+            var dot = new Ellipse { Width = 3, Height = 3, Fill = Ui.Brush("#758378") };
             // Lays out six dots in two columns of three, 6 units apart: dot 5 sits at left 7, top
             // 14.
             Canvas.SetLeft(dot, 1 + n % 2 * 6);
@@ -555,7 +555,7 @@ internal partial class MainWindow : Window
         var marker = new Border
         {
             Height = 3,
-            Background = Ui.B("#AE641D"),
+            Background = Ui.Brush("#AE641D"),
             CornerRadius = new CornerRadius(1.5),
             Visibility = Visibility.Collapsed,
             IsHitTestVisible = false
@@ -581,7 +581,7 @@ internal partial class MainWindow : Window
             list.DragLeave += (_, _) => { ClearQueueMarker(); StopQueueScroll(); };
         }
         var target = new QueueRowTarget { Job = job, Card = card, Marker = marker }; card.Tag = target;
-        System.Nullable<Point> pressed = null;
+        Point? pressed = null;
         // Presses that start on a button are left alone so the button still clicks; otherwise the
         // mouse is captured to track a possible drag.
         card.PreviewMouseLeftButtonDown += (sender, e) => { if (CanReorderJob(job) && QueueAncestor<ButtonBase>(e.OriginalSource as DependencyObject) is null) { pressed = e.GetPosition(card); card.CaptureMouse(); } };

@@ -27,8 +27,8 @@ namespace AlnoTec
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 Padding = new Thickness(16),
                 FontFamily = Ui.Sans, FontSize = 15,
-                Foreground = Ui.B("#232A25"), Background = Ui.B("#FFFFFF"),
-                BorderBrush = Ui.B("#D7DCD3")
+                Foreground = Ui.Brush("#232A25"), Background = Ui.Brush("#FFFFFF"),
+                BorderBrush = Ui.Brush("#D7DCD3")
             };
             AutomationProperties.SetName(document, title);
             panel.Children.Add(document);
@@ -37,7 +37,7 @@ namespace AlnoTec
                 ShowInTaskbar = false,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Width = 660, Height = 500, MinWidth = 300, MinHeight = 220,
-                Background = Ui.B("#F7F7F2"), Content = panel
+                Background = Ui.Brush("#F7F7F2"), Content = panel
             };
             // Focus waits for ContentRendered, so the text box exists in the visual tree when it
             // takes keyboard focus.
@@ -54,26 +54,26 @@ namespace AlnoTec
 
         void DrawProUpgradeSettings()
         {
-            var body = new StackPanel();
-            Ui.Add(body, Ui.Label("Upgrade to AlnoTec Pro", 19, "#232A25", true), 0);
-            Ui.Add(body, Ui.Label("• Use your own news servers", 14, "#232A25", false), 8);
-            Ui.Add(body, Ui.Label("• Access any Usenet indexing website", 14, "#232A25", false), 4);
-            Ui.Add(body, Ui.Label("• Upload NZB files", 14, "#232A25", false), 4);
+            var card = new StackPanel();
+            Ui.Add(card, Ui.Label("Upgrade to AlnoTec Pro", 19, "#232A25", true), 0);
+            Ui.Add(card, Ui.Label("• Use your own news servers", 14, "#232A25", false), 8);
+            Ui.Add(card, Ui.Label("• Access any Usenet indexing website", 14, "#232A25", false), 4);
+            Ui.Add(card, Ui.Label("• Upload NZB files", 14, "#232A25", false), 4);
             var www = Ui.Button("Visit pro-upgrade.example", "light", "arrow");
             www.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             www.ToolTip = "https://pro-upgrade.example";
             www.Click += delegate { OpenWeb("https://pro-upgrade.example"); };
-            Ui.Add(body, www, 12);
-            Ui.Add(this.body, Ui.Card(body, "#FFFFFF", "#D7DCD3", 20, 10), 10);
+            Ui.Add(card, www, 12);
+            Ui.Add(body, Ui.Card(card, "#FFFFFF", "#D7DCD3", 20, 10), 10);
         }
 
         void DrawVlcSettings()
         {
-            var body = new StackPanel();
-            Ui.Add(body, Ui.Label("VLC media player", 19, "#232A25", true), 0);
+            var card = new StackPanel();
+            Ui.Add(card, Ui.Label("VLC media player", 19, "#232A25", true), 0);
             settingsVlcDescription = Ui.Label(
                 "Play any video/audio format using VLC player", 13, "#546259", false);
-            Ui.Add(body, settingsVlcDescription, 6);
+            Ui.Add(card, settingsVlcDescription, 6);
             settingsVlcButton = Ui.Button("Install VLC player", "light");
             settingsVlcButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             settingsVlcStatus = Ui.Label("", 13, "#546259", false);
@@ -102,9 +102,9 @@ namespace AlnoTec
                     "Installation is still running. You can leave this page; AlnoTec will continue.",
                     false);
             };
-            Ui.Add(body, settingsVlcButton, 10);
-            Ui.Add(body, settingsVlcStatus, 7);
-            Ui.Add(this.body, Ui.Card(body, "#FFFFFF", "#D7DCD3", 20, 10), 10);
+            Ui.Add(card, settingsVlcButton, 10);
+            Ui.Add(card, settingsVlcStatus, 7);
+            Ui.Add(body, Ui.Card(card, "#FFFFFF", "#D7DCD3", 20, 10), 10);
             RefreshVlcSettings();
         }
 
@@ -139,7 +139,7 @@ namespace AlnoTec
             // and the line below hides the label.
             settingsVlcStatus.Text = vlcResult ?? (settingsVlcInstalled && !settingsVlcRepairable ?
                 "This edition of VLC is managed through Windows Installed apps." : "");
-            settingsVlcStatus.Foreground = Ui.B(vlcResult == null ? "#546259" :
+            settingsVlcStatus.Foreground = Ui.Brush(vlcResult == null ? "#546259" :
                 vlcError ? "#965018" : "#31643D");
             settingsVlcStatus.Visibility = settingsVlcStatus.Text.Length == 0 ?
                 Visibility.Collapsed : Visibility.Visible;
@@ -230,10 +230,10 @@ namespace AlnoTec
             Width = 1090; Height = 740; MinWidth = 820; MinHeight = 510;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             WindowState = WindowState.Maximized;
-            shell.Background = Background = Ui.B("#F7F7F2");
+            shell.Background = Background = Ui.Brush("#F7F7F2");
             FontFamily = Ui.Sans; UseLayoutRounding = true;
             System.Windows.Media.TextOptions.SetTextFormattingMode(this, System.Windows.Media.TextFormattingMode.Display);
-            sidebar.Background = Ui.B("#202622");
+            sidebar.Background = Ui.Brush("#202622");
             Ui.Place(shell, sidebar, 0);
             Ui.Place(shell, pane, 1);
 
@@ -251,7 +251,7 @@ namespace AlnoTec
             updateLabel = (TextBlock)updateContent.Children[0];
             updateLabel.Margin = new Thickness(8, 0, 0, 0);
             updateContent.Children.Insert(0, Ui.Icon("downloads", 17, "#232A25"));
-            updateButton.Background = updateButton.BorderBrush = Ui.B(Ui.Accent);
+            updateButton.Background = updateButton.BorderBrush = Ui.Brush(Ui.Accent);
             updateButton.Height = 36;
             updateButton.Padding = new Thickness(10, 0, 10, 0);
             updateButton.VerticalAlignment = System.Windows.VerticalAlignment.Center;
@@ -261,7 +261,7 @@ namespace AlnoTec
             Ui.Place(banner, pageUpdateSlot, 2);
             pageBanner = new Border {
                 Child = banner, Height = 55, Padding = new Thickness(31, 0, 18, 0),
-                BorderBrush = Ui.B("#D7DCD3"), BorderThickness = new Thickness(0, 0, 0, 1)
+                BorderBrush = Ui.Brush("#D7DCD3"), BorderThickness = new Thickness(0, 0, 0, 1)
             };
             DockPanel.SetDock(pageBanner, Dock.Top);
             pane.Children.Add(pageBanner);
@@ -316,7 +316,7 @@ namespace AlnoTec
             AutomationProperties.SetName(updateButton, label);
             AutomationProperties.SetHelpText(updateButton, tip);
             updateNotice.ToolTip = status;
-            updateNotice.Foreground = Ui.B(error ? "#965018" : "#546259");
+            updateNotice.Foreground = Ui.Brush(error ? "#965018" : "#546259");
         }
 
         void Navigate(string target)
@@ -349,13 +349,13 @@ namespace AlnoTec
             bool browser = page == "Browse NZBs";
             pageTitle.Text = browser ? "" : page;
             pageBanner.Visibility = browser ? Visibility.Collapsed : Visibility.Visible;
-            var source = browser ? siteUpdateSlot : pageUpdateSlot;
+            var slot = browser ? siteUpdateSlot : pageUpdateSlot;
             // headerActions can have only one parent. It is detached from its previous slot before
             // being placed in the slot for the current page.
-            if (source != null && !ReferenceEquals(source.Content, headerActions)) {
+            if (slot != null && !ReferenceEquals(slot.Content, headerActions)) {
                 var previous = headerActions.Parent as ContentControl;
                 if (previous != null) previous.Content = null;
-                source.Content = headerActions;
+                slot.Content = headerActions;
             }
             // In the browser, the update label is hidden when the pane is narrower than 1050,
             // leaving only the icon.
@@ -434,17 +434,17 @@ namespace AlnoTec
             exit.ToolTip = "Quit AlnoTec. Closing the window keeps it running in the notification area.";
             exit.Click += delegate { ExitApplication(); };
             bottom.Children.Add(exit);
-            Border divider = new Border { Height = 1, Background = Ui.B("#3A433B"), Margin = new Thickness(8, 13, 8, 16) };
+            Border divider = new Border { Height = 1, Background = Ui.Brush("#3A433B"), Margin = new Thickness(8, 13, 8, 16) };
             bottom.Children.Add(divider);
             var statusRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(12, 0, 0, 0) };
-            statusRow.Children.Add(new Border { Background = Ui.B(settings.IsNewsConfigured ? "#98CF9D" : "#B2AA89"), Width = 7, Height = 7, CornerRadius = new CornerRadius(4), Margin = new Thickness(0, 0, 8, 0) });
+            statusRow.Children.Add(new Border { Background = Ui.Brush(settings.IsNewsConfigured ? "#98CF9D" : "#B2AA89"), Width = 7, Height = 7, CornerRadius = new CornerRadius(4), Margin = new Thickness(0, 0, 8, 0) });
             serverStatus.Text = settings.IsNewsConfigured ? "Server configured" : "Server not linked";
             // serverStatus and railSpeed are reused across redraws. Each must be removed from its
             // old parent before it can be added again.
-            if (serverStatus.Parent is Panel) ((Panel)serverStatus.Parent).Children.Remove(serverStatus);
+            if (serverStatus.Parent is Panel statusParent) statusParent.Children.Remove(serverStatus);
             statusRow.Children.Add(serverStatus);
             bottom.Children.Add(statusRow);
-            if (railSpeed.Parent is Panel) ((Panel)railSpeed.Parent).Children.Remove(railSpeed);
+            if (railSpeed.Parent is Panel speedParent) speedParent.Children.Remove(railSpeed);
             railSpeed.Margin = new Thickness(12, 6, 0, 0); bottom.Children.Add(railSpeed); ShowRailRate();
             DockPanel.SetDock(bottom, Dock.Bottom); sidebar.Children.Add(bottom);
 

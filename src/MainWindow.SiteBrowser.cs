@@ -97,7 +97,7 @@ namespace AlnoTec {
     }
     void DrawSetup() {
       TabControl tabs = new TabControl {
-        Background = Ui.B("#F7F7F2"), BorderThickness = new Thickness(0), Margin = new Thickness(31, 18, 0, 0), Padding = new Thickness(0),
+        Background = Ui.Brush("#F7F7F2"), BorderThickness = new Thickness(0), Margin = new Thickness(31, 18, 0, 0), Padding = new Thickness(0),
         HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch
       };
       System.Windows.Automation.AutomationProperties.SetName(tabs, "Connection setup sections");
@@ -129,15 +129,15 @@ namespace AlnoTec {
       System.Windows.Automation.AutomationProperties.SetName(item, title);
       FrameworkElementFactory outline = new FrameworkElementFactory(typeof(Border), "outline");
       // The template border is named "outline" so the triggers below can target it by name.
-      outline.SetValue(Border.CursorProperty, Cursors.Hand); outline.SetValue(Border.BackgroundProperty, Ui.B("#FFFFFF")); outline.SetValue(Border.BorderBrushProperty, Ui.B("#D7DCD3")); outline.SetValue(Border.BorderThicknessProperty, new Thickness(2)); outline.SetValue(Border.CornerRadiusProperty, new CornerRadius(6)); outline.SetValue(Border.PaddingProperty, new Thickness(19, 8, 19, 8)); outline.SetValue(Border.MarginProperty, new Thickness(0, 0, 6, 0));
+      outline.SetValue(Border.CursorProperty, Cursors.Hand); outline.SetValue(Border.BackgroundProperty, Ui.Brush("#FFFFFF")); outline.SetValue(Border.BorderBrushProperty, Ui.Brush("#D7DCD3")); outline.SetValue(Border.BorderThicknessProperty, new Thickness(2)); outline.SetValue(Border.CornerRadiusProperty, new CornerRadius(6)); outline.SetValue(Border.PaddingProperty, new Thickness(19, 8, 19, 8)); outline.SetValue(Border.MarginProperty, new Thickness(0, 0, 6, 0));
       FrameworkElementFactory label = new FrameworkElementFactory(typeof(TextBlock), "label");
-      label.SetValue(TextBlock.TextProperty, title); label.SetValue(TextBlock.ForegroundProperty, Ui.B("#232A25")); outline.AppendChild(label);
+      label.SetValue(TextBlock.TextProperty, title); label.SetValue(TextBlock.ForegroundProperty, Ui.Brush("#232A25")); outline.AppendChild(label);
       ControlTemplate template = new ControlTemplate(typeof(TabItem)) { VisualTree = outline };
       Trigger selected = new Trigger { Property = TabItem.IsSelectedProperty, Value = true };
-      selected.Setters.Add(new Setter(Border.BackgroundProperty, Ui.B("#202622"), "outline")); selected.Setters.Add(new Setter(Border.BorderBrushProperty, Ui.B("#202622"), "outline")); selected.Setters.Add(new Setter(TextBlock.ForegroundProperty, Ui.B("#FFFFFF"), "label"));
+      selected.Setters.Add(new Setter(Border.BackgroundProperty, Ui.Brush("#202622"), "outline")); selected.Setters.Add(new Setter(Border.BorderBrushProperty, Ui.Brush("#202622"), "outline")); selected.Setters.Add(new Setter(TextBlock.ForegroundProperty, Ui.Brush("#FFFFFF"), "label"));
       template.Triggers.Add(selected);
       Trigger focused = new Trigger { Property = TabItem.IsKeyboardFocusedProperty, Value = true };
-      focused.Setters.Add(new Setter(Border.BorderBrushProperty, Ui.B("#B77129"), "outline")); template.Triggers.Add(focused);
+      focused.Setters.Add(new Setter(Border.BorderBrushProperty, Ui.Brush("#B77129"), "outline")); template.Triggers.Add(focused);
       item.Template = template;
       return item;
     }
@@ -162,7 +162,7 @@ namespace AlnoTec {
       back.IsEnabled = false; reload.IsEnabled = false; home.IsEnabled = false;
       siteStatus = Ui.Label(Edition.IsPro ? "Opening browser…" : "Opening NZBGeek…", 13, "#546259"); siteStatus.TextTrimming = TextTrimming.CharacterEllipsis; siteStatus.TextWrapping = TextWrapping.NoWrap;
       OnSiteStatusCreated();
-      pageDefault = new CheckBox { Content = "Set current page as home page", IsEnabled = false, FontFamily = Ui.Sans, FontSize = 13, Foreground = Ui.B("#232A25"), VerticalContentAlignment = VerticalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+      pageDefault = new CheckBox { Content = "Set current page as home page", IsEnabled = false, FontFamily = Ui.Sans, FontSize = 13, Foreground = Ui.Brush("#232A25"), VerticalContentAlignment = VerticalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
       pageDefault.Click += delegate {
         // Only the page that is currently shown can be saved, and only after the browser is ready.
         string saved = siteReady ? visibleBookmarkPage : null;
@@ -302,7 +302,7 @@ namespace AlnoTec {
     static string ManifestTitle(string path, string suggested) {
       if (!Edition.IsPro && !String.IsNullOrWhiteSpace(suggested)) return suggested;
       // DTDs and external resolution are off, and reading stops after 64 MB of characters.
-      XmlReaderSettings options = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null, MaxCharactersInDocument = 64L * 1024 * 1024 };
+      XmlReaderSettings options = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null, MaxCharactersInDocument = MaximumManifestBytes };
       try {
         using (XmlReader reader = XmlReader.Create(path, options)) {
           reader.MoveToContent();
@@ -336,13 +336,13 @@ namespace AlnoTec {
       int generation = queueGeneration;
       string folder = null;
       try {
-        string fallback = AttachmentName(e.ResultFilePath, operation.ContentDisposition);
-        if (!GeekNavigation.IsNzbDownload(operation.Uri, fallback, operation.MimeType, document, operation.ContentDisposition)) {
+        string fileName = AttachmentName(e.ResultFilePath, operation.ContentDisposition);
+        if (!GeekNavigation.IsNzbDownload(operation.Uri, fileName, operation.MimeType, document, operation.ContentDisposition)) {
           siteStatus.Text = Edition.IsPro ? "Choose an NZB file to add to Downloads." : "Choose an NZB file from NZBGeek to add to Downloads.";
           return;
         }
         // Reject manifests over the 64 MB import cap.
-        if (operation.TotalBytesToReceive.GetValueOrDefault() > 67108864UL) { siteStatus.Text = "This NZB exceeds the manifest size limit."; return; }
+        if (operation.TotalBytesToReceive.GetValueOrDefault() > MaximumManifestBytes) { siteStatus.Text = "This NZB exceeds the manifest size limit."; return; }
         // Each transfer gets its own GUID folder in temp, so transfers running at the same time
         // cannot clash.
         folder = Path.Combine(Path.GetTempPath(), "AlnoTec-web-" + Guid.NewGuid().ToString("N"));
@@ -350,7 +350,7 @@ namespace AlnoTec {
         BrowserTransfer transfer = new BrowserTransfer { View = siteView, Operation = operation, Folder = folder, Path = Path.Combine(folder, "release.nzb") };
         // A name such as "x.nzb" gives the title "x"; other names leave the title to
         // ManifestTitle.
-        transfer.Title = fallback.EndsWith(".nzb", StringComparison.OrdinalIgnoreCase) ? fallback.Substring(0, fallback.Length - 4) : null;
+        transfer.Title = fileName.EndsWith(".nzb", StringComparison.OrdinalIgnoreCase) ? fileName.Substring(0, fileName.Length - 4) : null;
         e.ResultFilePath = transfer.Path;
         // Example: 512 of 2048 bytes shows "25%"; under 1% or an unknown total shows "receiving".
         transfer.Progress = delegate(object sender, object args) { Ui.Post(delegate { int percent = operation.TotalBytesToReceive > 0 ? (int)Math.Min(100, Math.Floor((double)operation.BytesReceived / operation.TotalBytesToReceive.Value * 100)) : 0; siteStatus.Text = "NZBGeek  ·  " + (percent > 0 ? percent + "%" : "receiving"); }); };

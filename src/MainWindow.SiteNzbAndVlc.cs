@@ -39,14 +39,14 @@ internal partial class MainWindow : Window
         // script literal; the fragment is dropped before comparing. The walk sums a lower bound of
         // the serialized length and returns '!' once it passes 64 MiB (67108864), so a huge
         // document is never serialized just to be rejected.
-        var script = "(() => {\n                if (btoa(unescape(encodeURIComponent(location.href.split('#')[0]))) !== '" + pageUrl + "') return null;\n                if (!['application/xml','text/xml','application/nzb','application/x-nzb'].includes(document.contentType.toLowerCase())) return null;\n                let root = document.documentElement;\n                if (!root || root.localName !== 'nzb') {\n                    const source = document.getElementById('webkit-xml-viewer-source-xml');\n                    root = source && source.firstElementChild;\n                }\n                if (!root || root.localName !== 'nzb' || !root.querySelector('file > segments > segment')) return null;\n                const limit = " + (64 * 1024 * 1024).ToString(CultureInfo.InvariantCulture) + ";\n                let minimum = 0;\n                const nodes = document.createTreeWalker(root,NodeFilter.SHOW_ALL);\n                for (let n = root; n; n = nodes.nextNode()) {\n                    minimum += n.nodeValue ? n.nodeValue.length : n.nodeName.length + 2;\n                    if (n.attributes) for (const a of n.attributes) minimum += a.name.length + a.value.length + 4;\n                    if (minimum > limit) return '!';\n                }\n                const xml = new XMLSerializer().serializeToString(root);\n                return xml.length <= limit && new Blob([xml]).size <= limit ? xml : '!';\n            })()";
+        var script = "(() => {\n                if (btoa(unescape(encodeURIComponent(location.href.split('#')[0]))) !== '" + pageUrl + "') return null;\n                if (!['application/xml','text/xml','application/nzb','application/x-nzb'].includes(document.contentType.toLowerCase())) return null;\n                let root = document.documentElement;\n                if (!root || root.localName !== 'nzb') {\n                    const source = document.getElementById('webkit-xml-viewer-source-xml');\n                    root = source && source.firstElementChild;\n                }\n                if (!root || root.localName !== 'nzb' || !root.querySelector('file > segments > segment')) return null;\n                const limit = " + MaximumManifestBytes.ToString(CultureInfo.InvariantCulture) + ";\n                let minimum = 0;\n                const nodes = document.createTreeWalker(root,NodeFilter.SHOW_ALL);\n                for (let n = root; n; n = nodes.nextNode()) {\n                    minimum += n.nodeValue ? n.nodeValue.length : n.nodeName.length + 2;\n                    if (n.attributes) for (const a of n.attributes) minimum += a.name.length + a.value.length + 4;\n                    if (minimum > limit) return '!';\n                }\n                const xml = new XMLSerializer().serializeToString(root);\n                return xml.length <= limit && new Blob([xml]).size <= limit ? xml : '!';\n            })()";
         var result = await core.ExecuteScriptWithResultAsync(script);
         if (!current()) return;
-        result.TryGetResultAsString(out var xml, out var type);
-        if (!result.Succeeded || type == 0 || string.IsNullOrEmpty(xml)) throw new InvalidDataException("The website did not display a valid NZB document.");
+        result.TryGetResultAsString(out var xml, out var isString);
+        if (!result.Succeeded || isString == 0 || string.IsNullOrEmpty(xml)) throw new InvalidDataException("The website did not display a valid NZB document.");
         // The script checks UTF-16 length and Blob size, but the UTF-8 byte count is checked again
         // here because the limit applies to the file written to disk.
-        if (xml == "!" || Encoding.UTF8.GetByteCount(xml) > 64 * 1024 * 1024) throw new InvalidDataException("This NZB exceeds the manifest size limit.");
+        if (xml == "!" || Encoding.UTF8.GetByteCount(xml) > MaximumManifestBytes) throw new InvalidDataException("This NZB exceeds the manifest size limit.");
         await Task.Run(() => File.WriteAllText(path, xml, new UTF8Encoding(false)));
     }
     private async void HandleSiteNzbAsync(CoreWebView2 core, IndexerNavigation scope, int lifetime, InlineDocument release, Func<bool> sameDocument)
@@ -77,7 +77,7 @@ internal partial class MainWindow : Window
                 // taken from the rendered page instead; otherwise the copy fails once the written
                 // length plus the next chunk would pass 64 MiB.
                 if (stream == null) await SaveDisplayedManifest(core, release.Url, transfer.Path, current);
-                else using (var file = new FileStream(transfer.Path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true)) { var buffer = new byte[81920]; int count; while ((count = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0) { if (!current()) return; if (file.Length + count > 64 * 1024 * 1024) throw new InvalidDataException("This NZB exceeds the manifest size limit."); await file.WriteAsync(buffer, 0, count); } }
+                else using (var file = new FileStream(transfer.Path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true)) { var buffer = new byte[81920]; int count; while ((count = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0) { if (!current()) return; if (file.Length + count > MaximumManifestBytes) throw new InvalidDataException("This NZB exceeds the manifest size limit."); await file.WriteAsync(buffer, 0, count); } }
             }
             if (!current()) return;
             var name = Path.GetFileName(Uri.UnescapeDataString(new Uri(release.Url).AbsolutePath));
@@ -117,8 +117,8 @@ internal partial class MainWindow : Window
         vlcProgress = "Getting VLC…";
         vlcResult = null;
         RefreshVlcSettings(null, false);
-        var cts = maintenanceCancellation.Token;
-        var ok = false;
+        var cancellation = maintenanceCancellation.Token;
+        var failed = false;
         string message = null;
         try
         {
@@ -128,25 +128,25 @@ internal partial class MainWindow : Window
                 vlcProgress = p == 100 ? (repair ? "Repairing VLC…" : "Installing VLC…") : "Getting VLC · " + p + "%";
                 RefreshVlcSettings(null, false);
             });
-            var setup = runVlcSetup(repair, progress, cts);
+            var setup = runVlcSetup(repair, progress, cancellation);
             var exitingApp = new TaskCompletionSource<bool>();
-            using var registration = cts.Register(() => exitingApp.TrySetResult(true));
+            using var registration = cancellation.Register(() => exitingApp.TrySetResult(true));
             if (await Task.WhenAny(setup, exitingApp.Task) != setup)
             {
                 // The abandoned setup task is still awaited so its later exception is observed
                 // rather than left unobserved.
                 ObserveDetachedVlcSetup(setup);
-                cts.ThrowIfCancellationRequested();
+                cancellation.ThrowIfCancellationRequested();
             }
             await setup;
             message = repair ? "Done! VLC repaired." : "Done! VLC installed.";
         }
-        catch (OperationCanceledException) { message = "VLC setup was canceled."; ok = true; }
-        catch (Exception ex) { message = ex.Message; ok = true; }
+        catch (OperationCanceledException) { message = "VLC setup was canceled."; failed = true; }
+        catch (Exception ex) { message = ex.Message; failed = true; }
         finally
         {
             playerBusy = false;
-            if (!exiting) RefreshVlcSettings(message, ok);
+            if (!exiting) RefreshVlcSettings(message, failed);
             // Called even when exiting, so a pending shutdown can continue once playerBusy is
             // cleared.
             FinishExitIfReady();

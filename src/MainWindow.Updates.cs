@@ -14,7 +14,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using WinForms = System.Windows.Forms;
-using RectType = System.Windows.Shapes.Rectangle;
 namespace AlnoTec;
 
 internal partial class MainWindow : Window {

@@ -21,8 +21,6 @@ using System.Xml.Linq;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
-using DialogResult = System.Windows.Forms.DialogResult;
-using WebBrowser = Microsoft.Web.WebView2.Wpf.WebView2;
 
 namespace AlnoTec
 {
@@ -43,7 +41,7 @@ internal partial class MainWindow : Window
 
  DownloadCheckpoint activeCheckpoint;
 
- CancellationTokenSource transfer;
+ CancellationTokenSource transferCancellation;
 
  int imports,queueGeneration;
 
@@ -87,7 +85,7 @@ internal partial class MainWindow : Window
  readonly DockPanel sidebar=new DockPanel();
  readonly DockPanel pane=new DockPanel();
  readonly ContentControl content=new ContentControl();
- readonly TextBlock pageTitle=new TextBlock{FontFamily=Ui.Sans,FontSize=22,FontWeight=FontWeights.SemiBold,Foreground=Ui.B("#232A25"),VerticalAlignment=VerticalAlignment.Center};
+ readonly TextBlock pageTitle=new TextBlock{FontFamily=Ui.Sans,FontSize=22,FontWeight=FontWeights.SemiBold,Foreground=Ui.Brush("#232A25"),VerticalAlignment=VerticalAlignment.Center};
  readonly Border pageBanner;
  readonly Grid headerActions=Ui.Columns(0,0);
  readonly ContentControl pageUpdateSlot=new ContentControl{VerticalAlignment=VerticalAlignment.Center};
@@ -120,7 +118,7 @@ internal partial class MainWindow : Window
  ScrollViewer queueScrollHost;
  double queueScrollStep;
 
- WebBrowser siteView;DockPanel siteLayout;Grid siteToolbar;ContentControl siteUpdateSlot;CheckBox pageDefault;TextBlock siteStatus;
+ WebView2 siteView;DockPanel siteLayout;Grid siteToolbar;ContentControl siteUpdateSlot;CheckBox pageDefault;TextBlock siteStatus;
  readonly List<BrowserTransfer> siteTransfers=new List<BrowserTransfer>();
  bool geekAccountFlow;
  bool siteReady,websiteLoaded;
@@ -141,11 +139,11 @@ internal partial class MainWindow : Window
    Button add=Ui.Button("Add NZB files","primary");
    add.Margin=new Thickness(0,0,8,0);add.Click+=async delegate{await ChooseLocalNzbs();};tools.Children.Add(add);
   }
-  Button downloads=Ui.Button(queue.IsPaused?"Resume":"Pause",queue.IsPaused?"primary":"light",queue.IsPaused?"resume":"pause");downloads.MinWidth=98;
-  downloads.Margin=new Thickness(0,0,8,0);
-  downloads.ToolTip=queue.IsPaused?"Continue downloads in queue order.":"Save download progress and pause the queue.";
-  downloads.Click+=delegate{ToggleQueuePause();};
-  tools.Children.Add(downloads);
+  Button pauseResume=Ui.Button(queue.IsPaused?"Resume":"Pause",queue.IsPaused?"primary":"light",queue.IsPaused?"resume":"pause");pauseResume.MinWidth=98;
+  pauseResume.Margin=new Thickness(0,0,8,0);
+  pauseResume.ToolTip=queue.IsPaused?"Continue downloads in queue order.":"Save download progress and pause the queue.";
+  pauseResume.Click+=delegate{ToggleQueuePause();};
+  tools.Children.Add(pauseResume);
   Button open=Ui.Button("Open folder","light","folder");
   open.Click+=delegate{try{Directory.CreateDirectory(settings.DownloadFolder);OpenDirectory(settings.DownloadFolder);}catch(Exception error){Alert(error.Message);}};tools.Children.Add(open);
   Button removeAll=Ui.Button("Remove all","light");
@@ -227,7 +225,7 @@ internal partial class MainWindow : Window
      {
       yieldingJob=null;
       if(activeCheckpoint!=null)activeCheckpoint.PauseRequested=false;
-      if(transfer!=null)transfer.Cancel();
+      if(transferCancellation!=null)transferCancellation.Cancel();
       cancel.IsEnabled=false;
       return;
      }
@@ -271,7 +269,7 @@ internal partial class MainWindow : Window
     progressText=meta;
     // Extraction progress is not tracked by percent, so the bar runs indeterminate while archives
     // are extracted.
-    progressBar=new ProgressBar{Minimum=0,Maximum=100,Value=job.Percent,Height=6,IsIndeterminate=HasLocalFiles(job),Foreground=Ui.B("#BB813D"),Background=Ui.B("#E8EBE3"),BorderThickness=new Thickness(0)};
+    progressBar=new ProgressBar{Minimum=0,Maximum=100,Value=job.Percent,Height=6,IsIndeterminate=HasLocalFiles(job),Foreground=Ui.Brush("#BB813D"),Background=Ui.Brush("#E8EBE3"),BorderThickness=new Thickness(0)};
     Ui.Add(card,progressBar,12);
    }
    else if(!string.IsNullOrWhiteSpace(job.Note))
@@ -304,7 +302,7 @@ internal partial class MainWindow : Window
     // The active job is only marked as removing and its transfer cancelled. The finally makes sure
     // the cancel happens even if marking fails. StartQueue's cleanup clears removingJob once the
     // download unwinds.
-    try{queue.MarkRemoving(job);}finally{if(transfer!=null)transfer.Cancel();}
+    try{queue.MarkRemoving(job);}finally{if(transferCancellation!=null)transferCancellation.Cancel();}
    }
    catch(Exception error)
    {
@@ -344,7 +342,7 @@ internal partial class MainWindow : Window
   // A job can be reordered only while it is queued, or while it is the active job and its transfer
   // has not been cancelled. The exception is a job that is yielding to a pause. Jobs being
   // removed, and any job while the app is exiting, are never movable.
-  return !exiting&&job!=null&&job!=removingJob&&(job.State=="Queued"||(job==activeJob&&(yieldingJob==job||transfer==null||!transfer.IsCancellationRequested)));
+  return !exiting&&job!=null&&job!=removingJob&&(job.State=="Queued"||(job==activeJob&&(yieldingJob==job||transferCancellation==null||!transferCancellation.IsCancellationRequested)));
  }
  void ToggleQueuePause()
  {
@@ -359,7 +357,7 @@ internal partial class MainWindow : Window
  {
   // Does nothing when there is no running transfer or it is already being cancelled, so a pause
   // request never overrides a cancel or a remove.
-  if(activeJob==null||transfer==null||transfer.IsCancellationRequested)return;
+  if(activeJob==null||transferCancellation==null||transferCancellation.IsCancellationRequested)return;
   yieldingJob=activeJob;
   activeJob.State="Pausing";
   activeJob.Note=note;
@@ -368,7 +366,7 @@ internal partial class MainWindow : Window
   // cancellation as a user cancel. The Cancel button clears it before cancelling for the opposite
   // effect.
   if(activeCheckpoint!=null)activeCheckpoint.PauseRequested=true;
-  transfer.Cancel();ShowRailRate();
+  transferCancellation.Cancel();ShowRailRate();
  }
  void MoveJobTo(Job job,Job target,bool after)
  {
@@ -431,7 +429,7 @@ internal partial class MainWindow : Window
   StackPanel copy=new StackPanel();
   Ui.Add(copy,Ui.Label("Open your NZB indexer",26,"#232A25",true),0);
   Ui.Add(copy,Ui.Label("Enter the website address above to browse for downloads.",15,"#546259",false),8);
-  indexerWelcome=new Border{Child=copy,Padding=new Thickness(32),Background=Ui.B("#F7F7F2"),VerticalAlignment=VerticalAlignment.Stretch,Visibility=Visibility.Collapsed};
+  indexerWelcome=new Border{Child=copy,Padding=new Thickness(32),Background=Ui.Brush("#F7F7F2"),VerticalAlignment=VerticalAlignment.Stretch,Visibility=Visibility.Collapsed};
   host.Children.Add(indexerWelcome);
  }
 }

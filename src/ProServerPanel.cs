@@ -60,9 +60,9 @@ namespace AlnoTec
             // new row starts expanded so it can be filled in straight away.
             add.Click += (s, e) => { if (rows.Count < 3) { var extra = new Row(this); rows.Add(extra); extra.Panel.IsExpanded = true; Changed(); Render(); } };
             buttons.Children.Add(add);
-            var save1 = Ui.Button("Save servers", "primary");
-            save1.Margin = new Thickness(8, 0, 0, 0);
-            save1.Click += (s, e) =>
+            var saveButton = Ui.Button("Save servers", "primary");
+            saveButton.Margin = new Thickness(8, 0, 0, 0);
+            saveButton.Click += (s, e) =>
             {
                 try
                 {
@@ -81,7 +81,7 @@ namespace AlnoTec
                 }
                 catch (Exception ex) { Message(ex.Message, true); }
             };
-            buttons.Children.Add(save1);
+            buttons.Children.Add(saveButton);
             discard.Margin = new Thickness(8, 0, 0, 0);
             discard.IsEnabled = false;
             discard.Click += (s, e) =>
@@ -117,7 +117,7 @@ namespace AlnoTec
         private void Message(string message, bool error)
         {
             status.Text = message;
-            status.Foreground = Ui.B(error ? "#965018" : "#546259");
+            status.Foreground = Ui.Brush(error ? "#965018" : "#546259");
             status.Visibility = Visibility.Visible;
         }
         /// <summary>
@@ -218,7 +218,7 @@ namespace AlnoTec
                     // Each edit increments revision; a result from a test that started before an
                     // edit is stale and is not shown.
                     var observedRevision = revision;
-                    try { var test = Read(); Report($"Testing {test.Host}…", false); await owner.test(test); if (observedRevision != revision || token.IsCancellationRequested) return; result.Visibility = Visibility.Collapsed; success.Visibility = Visibility.Visible; success.BringIntoView(); }
+                    try { var tested = Read(); Report($"Testing {tested.Host}…", false); await owner.test(tested); if (observedRevision != revision || token.IsCancellationRequested) return; result.Visibility = Visibility.Collapsed; success.Visibility = Visibility.Visible; success.BringIntoView(); }
                     catch (OperationCanceledException) { if (observedRevision == revision && token.IsCancellationRequested) result.Visibility = Visibility.Collapsed; }
                     catch (Exception ex) { if (observedRevision == revision && !token.IsCancellationRequested) Report(ex.Message, true); }
                     finally { if (!check.IsEnabled) { if (token.IsCancellationRequested && observedRevision == revision) result.Visibility = Visibility.Collapsed; check.IsEnabled = true; } }
@@ -263,16 +263,16 @@ namespace AlnoTec
             }
             internal void Position(int index) { number = index + 1; Header(); }
             private int number;
-            private void Report(string message, bool error) { result.Text = message; result.Foreground = Ui.B(error ? "#965018" : "#546259"); result.Visibility = Visibility.Visible; }
+            private void Report(string message, bool error) { result.Text = message; result.Foreground = Ui.Brush(error ? "#965018" : "#546259"); result.Visibility = Visibility.Visible; }
             private int revision;
             internal NewsServer Read()
             {
                 // Text that fails to parse becomes 0 and is left to NewsServer to reject, with the
                 // row number added to the message.
-                int.TryParse(limit.Text, out var lim); int.TryParse(port.Text, out var p);
+                int.TryParse(limit.Text, out var connections); int.TryParse(port.Text, out var portNumber);
                 // The null-forgiving operator leans on the combo box always having a priority
                 // selected; if it does not, the cast throws.
-                try { return new NewsServer(host.Text, p, tls.IsChecked == true, username.Text, password.Password, lim, enabled.IsChecked == true, (int)priority.SelectedItem!); }
+                try { return new NewsServer(host.Text, portNumber, tls.IsChecked == true, username.Text, password.Password, connections, enabled.IsChecked == true, (int)priority.SelectedItem!); }
                 catch (ArgumentException ex) { Panel.IsExpanded = true; throw new ArgumentException("Server " + number + ". " + ex.Message, ex); }
             }
         }

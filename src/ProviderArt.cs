@@ -11,7 +11,7 @@ namespace AlnoTec
         internal ProviderArt(bool geek)
         {
             Height = 96; CornerRadius = new CornerRadius(8);
-            Background = Ui.B("#202622");
+            Background = Ui.Brush("#202622");
             var glyph = Ui.Icon(geek ? "browse" : "downloads", 40, Ui.Accent);
             glyph.HorizontalAlignment = HorizontalAlignment.Center;
             Child = glyph;

@@ -21,7 +21,7 @@ namespace AlnoTec
             // screen, but the body still gets at least 80 px.
             MaxHeight = Math.Max(200, SystemParameters.WorkArea.Height - 80);
             SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.CanResize; ShowInTaskbar = false;
-            Background = Ui.B("#F7F7F2"); FontFamily = Ui.Sans;
+            Background = Ui.Brush("#F7F7F2"); FontFamily = Ui.Sans;
 
             var grid = new Grid();
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
@@ -41,8 +41,8 @@ namespace AlnoTec
                 MaxHeight = MaxHeight - 120,
                 FontFamily = Ui.Sans,
                 FontSize = 14,
-                Foreground = Ui.B("#232A25"),
-                Background = Ui.B("#F7F7F2"),
+                Foreground = Ui.Brush("#232A25"),
+                Background = Ui.Brush("#F7F7F2"),
                 BorderThickness = new Thickness(0),
                 Padding = new Thickness(0),
             };
@@ -57,7 +57,7 @@ namespace AlnoTec
             Grid.SetRow(close, 1);
             grid.Children.Add(close);
 
-            Content = new Border { Padding = new Thickness(20), Background = Ui.B("#F7F7F2"), Child = grid };
+            Content = new Border { Padding = new Thickness(20), Background = Ui.Brush("#F7F7F2"), Child = grid };
         }
 
         // Shows the changelog at path, owned by and centred on owner when there is one.

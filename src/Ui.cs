@@ -15,7 +15,7 @@ namespace AlnoTec
         internal static readonly FontFamily Glyphs = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets");
         internal const string Accent = "#B9DC7E";
 
-        internal static SolidColorBrush B(string hex)
+        internal static SolidColorBrush Brush(string hex)
         {
             var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
             brush.Freeze();
@@ -26,7 +26,7 @@ namespace AlnoTec
         {
             return new TextBlock
             {
-                Text = text, FontFamily = Sans, FontSize = size, Foreground = B(color),
+                Text = text, FontFamily = Sans, FontSize = size, Foreground = Brush(color),
                 FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
                 TextWrapping = TextWrapping.Wrap
             };
@@ -53,7 +53,7 @@ namespace AlnoTec
             }
             return new TextBlock
             {
-                Text = glyph, FontFamily = Glyphs, FontSize = size, Foreground = B(color),
+                Text = glyph, FontFamily = Glyphs, FontSize = size, Foreground = Brush(color),
                 VerticalAlignment = VerticalAlignment.Center
             };
         }
@@ -109,8 +109,8 @@ namespace AlnoTec
                 Padding = nav ? new Thickness(12, 9, 12, 9) : new Thickness(14, 7, 14, 7),
                 HorizontalContentAlignment = nav ? HorizontalAlignment.Left : HorizontalAlignment.Center,
                 VerticalContentAlignment = VerticalAlignment.Center,
-                Background = B(style == "primary" ? Accent : style == "light" ? "#FFFFFF" : style == "active" ? "#343D36" : "#00FFFFFF"),
-                BorderBrush = B(style == "light" ? "#C9D0C5" : style == "primary" ? Accent : "#00FFFFFF"),
+                Background = Brush(style == "primary" ? Accent : style == "light" ? "#FFFFFF" : style == "active" ? "#343D36" : "#00FFFFFF"),
+                BorderBrush = Brush(style == "light" ? "#C9D0C5" : style == "primary" ? Accent : "#00FFFFFF"),
                 BorderThickness = new Thickness(1)
             };
             AutomationProperties.SetName(button, text.Replace("_", ""));
@@ -121,7 +121,7 @@ namespace AlnoTec
         {
             return new Border
             {
-                Child = child, Background = B(background), BorderBrush = B(border),
+                Child = child, Background = Brush(background), BorderBrush = Brush(border),
                 BorderThickness = new Thickness(1), Padding = new Thickness(padding), CornerRadius = new CornerRadius(radius)
             };
         }
@@ -159,7 +159,7 @@ namespace AlnoTec
         {
             input.FontFamily = Sans; input.FontSize = 14;
             input.Padding = new Thickness(8, 6, 8, 6);
-            input.BorderBrush = B("#C9D0C5");
+            input.BorderBrush = Brush("#C9D0C5");
             AutomationProperties.SetName(input, name);
         }
 
