@@ -27,7 +27,7 @@ internal partial class MainWindow : Window {
             await RunUpdateCycle(false);
             // Checking for updates awaits, so the guards are tested again afterwards. Another
             // start or an exit may have happened meanwhile.
-            if (exiting || activeJob != null || queueStorageFailed) return;
+            if (exiting || activeJob != null || queueStorageFailed || jobFreezeHost != null) return;
         }
         if (queue.IsPaused) return;
         var job = queue.Jobs.FirstOrDefault(RunnableJob);
