@@ -26,7 +26,6 @@ using System.Security.Authentication;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Forms = System.Windows.Forms;
-using DrawingImage = System.Drawing.Image;
 
 namespace AlnoTec;
 
@@ -49,7 +48,7 @@ internal partial class MainWindow : Window
         signup.Click += (_, _) =>
         {
             if (news) OpenNewsAccount(Providers.NewsSignupUrl);
-            else OpenGeekSite("https://nzbgeek.info/register.php");
+            else OpenGeekSite(Providers.GeekSignupUrl);
         };
         Ui.Add(about, signup, 15);
         Ui.Place(two, Ui.Card(about, "#EFF1E9", "#D7DCCF", 16, 10), 0);
@@ -64,7 +63,7 @@ internal partial class MainWindow : Window
             Ui.Add(form, Ui.Label("Sign in on the NZBGeek website inside AlnoTec. The app reuses that website session when you come back.", 14, "#546259", false), 8);
             var open = Ui.Button("Open NZBGeek", "primary", "arrow");
             open.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-            open.Click += (_, _) => OpenGeekSite("https://nzbgeek.info/");
+            open.Click += (_, _) => OpenGeekSite(Providers.GeekAccountUrl);
             Ui.Add(form, open, 17);
         }
         Ui.Place(two, Ui.Card(form, "#FFFFFF", "#D7DCD3", 21, 10), 2);
@@ -328,7 +327,7 @@ internal partial class MainWindow : Window
             plans.Click += (_, _) => OpenNewsAccount(Providers.NewsSignupUrl, NewsAccountRoute.SettingsSignup);
             serviceActions.Children.Add(plans);
             var account = Ui.Button("Manage NewsGroupDirect.com account", "light", "arrow");
-            account.Click += (_, _) => OpenNewsAccount("https://newsgroupdirect.com/login-form", NewsAccountRoute.Member);
+            account.Click += (_, _) => OpenNewsAccount(Providers.NewsMemberUrl, NewsAccountRoute.Member);
             serviceActions.Children.Add(account);
             Ui.Add(body, serviceActions, 10);
         }
@@ -411,7 +410,7 @@ internal partial class MainWindow : Window
         Ui.Add(card, status, 6);
         var manage = Ui.Button("Manage NewsGroupDirect.com account", "light", "arrow");
         manage.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-        manage.Click += (_, _) => OpenNewsAccount("https://newsgroupdirect.com/login-form", NewsAccountRoute.Member);
+        manage.Click += (_, _) => OpenNewsAccount(Providers.NewsMemberUrl, NewsAccountRoute.Member);
         Ui.Add(card, manage, 16);
         Ui.Add(card, Ui.Label("Sign in with your signup email to manage billing. Choose Save if the browser offers to remember your password. To reset it, choose “Forgot password?” and check your email.", 12, "#546259", false), 5);
         Ui.Add(body, Ui.Card(card, "#FFFFFF", "#D7DCD3", 18, 10), 18);

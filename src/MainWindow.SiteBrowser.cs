@@ -144,7 +144,7 @@ namespace AlnoTec {
     /// <summary>
     /// Only site URLs are accepted; the register page and the front page count as the account flow.
     /// </summary>
-    void OpenGeekSite(string url) { if (!GeekNavigation.IsSite(url)) return; geekAccountFlow = url == "https://nzbgeek.info/register.php" || url == "https://nzbgeek.info/"; requestedSiteUrl = url; Navigate("Browse NZBs"); }
+    void OpenGeekSite(string url) { if (!GeekNavigation.IsSite(url)) return; geekAccountFlow = url == Providers.GeekSignupUrl || url == Providers.GeekAccountUrl; requestedSiteUrl = url; Navigate("Browse NZBs"); }
     // Free falls back to the site's front page; Pro opens a blank page until a home page is saved.
     string BrowserHome() {
       if (GeekNavigation.CanSaveStartPage(settings.GeekStartUrl)) return settings.GeekStartUrl;

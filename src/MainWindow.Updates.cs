@@ -13,7 +13,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
-using WinForms = System.Windows.Forms;
 namespace AlnoTec;
 
 internal partial class MainWindow : Window {
